@@ -8,7 +8,7 @@ using System.Xml;
 using System.Collections.Generic;
 using Britetec.SystemData;
 using Britetec.Util;
-using Appearance = Britetec.Util.Appearance;
+using Appearance = Britetec.Appearance;
 using Image = System.Drawing.Image;
 using Timer = System.Timers.Timer;
 using TreeView = Britetec.Forms.TreeView;
@@ -184,7 +184,7 @@ namespace Britetec.VidosLite
             {
             }
 
-			TreeView.Sorting = System.Windows.Forms.SortOrder.Ascending;	// the only required sorting
+			TreeView.Sorting = 1;	// the only required sorting: first column, ascending
 			TreeView.Sort();
 
 			TreeView.Invalidate();
