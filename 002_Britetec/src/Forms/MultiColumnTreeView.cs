@@ -156,6 +156,19 @@ namespace Britetec.Forms {
     View.Size = new Size(Width - 1, Height - 20);
    }
   }
+  /// <summary>
+  /// Spreads the column tabs evenly over the width the first time, and afterwards scales them
+  /// with the width so the columns keep their proportions.
+  /// </summary>
+  private void UpdateHeadersWidth() {
+   int n = View.ColumnTabs == null ? 0 : View.ColumnTabs.Length;
+   if (n == 0 || Width <= 0)
+    return;
+   bool even = m_lastHeaderWidth == 0 || View.ColumnTabs[n - 1] == 0;
+   for (int i = 0; i < n; i++)
+    View.ColumnTabs[i] = even ? i * Width / n : View.ColumnTabs[i] * Width / m_lastHeaderWidth;
+   m_lastHeaderWidth = Width;
+  }
   protected override void Dispose( bool disposing )
   {
    base.Dispose (disposing);

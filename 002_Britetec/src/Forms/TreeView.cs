@@ -925,14 +925,20 @@ namespace Britetec.Forms
 		/// </summary>
 		public void SelectAt(Point pos)
 		{
+			SelectAt(pos, -1000);
+		}
+
+		private void SelectAt(Point pos, int level)
+		{
 			this.updateUi = false;
 			TreeNode tn = this.SelectedNode;
 			// Keeps a copy of the selection before the click so a click on the only selected node
 			// is not reported as a change.
 			TreeNodeCollection tnc = this.SelectedNodes == null ? null : (TreeNodeCollection)this.SelectedNodes.MemberwiseClone();
-			// A level of -1000 gives a very negative expander limit, so the click can never toggle
-			// expansion. It also turns off DoMultiselect, which needs level >= 0.
-			int row = this.ClickNodes(pos, this.Nodes, -m_scrollPos, -1000);
+			// The level of -1000 that the public SelectAt passes gives a very negative expander
+			// limit, so the click can never toggle expansion. It also turns off DoMultiselect,
+			// which needs level >= 0.
+			int row = this.ClickNodes(pos, this.Nodes, -m_scrollPos, level);
 			// A click below the last row clears the selection.
 			if(pos.Y > row * this.LineHeight)
 				this.DeselectAll();
@@ -942,12 +948,26 @@ namespace Britetec.Forms
 				if(!(tnc != null && tnc.Count == 1 && tnc.Item(0) == this.SelectedNode))
 					changed = true;
 			}
+			// A multiselect click changes SelectedNodes alone.
+			if(!changed && !SameNodes(tnc, this.SelectedNodes))
+				changed = true;
 			this.updateUi = true;
 			if(changed)
 			{
 				this.Invalidate();
 				this.onSelectedNodesChanged();
 			}
+		}
+
+		private static bool SameNodes(TreeNodeCollection a, TreeNodeCollection b)
+		{
+			int count = a == null ? 0 : a.Count;
+			if(count != (b == null ? 0 : b.Count))
+				return false;
+			for(int i = 0; i < count; i++)
+				if(a.Item(i) != b.Item(i))
+					return false;
+			return true;
 		}
 
 		/// <summary>
@@ -1317,6 +1337,25 @@ namespace Britetec.Forms
 
         #region Events
         
+        /// <summary>
+        /// A left press is a click at level 0, so it can toggle an expander as well as select. A
+        /// press that leaves a node selected under the pointer arms the drag box for ItemDrag.
+        /// </summary>
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            Focus();
+            if(e.Button == MouseButtons.Left)
+            {
+                Point pos = new Point(e.X, e.Y);
+                this.SelectAt(pos, 0);
+                Size dragSize = SystemInformation.DragSize;
+                dragBoxFromMouseDown = this.IsSelectedAt(pos)
+                    ? new Rectangle(new Point(e.X - dragSize.Width / 2, e.Y - dragSize.Height / 2), dragSize)
+                    : Rectangle.Empty;
+            }
+            base.OnMouseDown(e);
+        }
+
         protected override void OnMouseUp(MouseEventArgs e)
         {
             if(e.Button == MouseButtons.Left)
