@@ -124,6 +124,8 @@ namespace Britetec.VidosLite
 			} else if (this.Opacity <= 0.0) {
 				opacityTimer.Stop();
 				fadedOut = true;
+				// Mono drops the close of a disabled form.
+				this.Enabled = true;
 				this.Close();
 			}
 		}
