@@ -124,7 +124,8 @@ namespace Britetec.VidosLite
 				form.Text = text;
 				form.Caption.Text = _caption;
 
-				return form.ShowDialog();
+				form.ShowDialog();
+				return result;
 		}
 
 		public static DialogResult Show(string text, string _caption, MessageBoxButtons buttons)
