@@ -133,13 +133,15 @@ namespace Britetec.VidosLite
 			{
 				try
 				{
-					// If starting the job throws, Cancelled makes every later page-settings query
-					// cancel. The cast requires the document to be a MyPrintDocument.
+					// If starting the job throws, the job is cancelled (Mono's Print then stops at
+					// once) and Cancelled makes every later page-settings query cancel. The cast
+					// requires the document to be a MyPrintDocument.
 					base.OnStartPrint (document, e);
 				}
 				catch ( Exception ex )
 				{
 					((MyPrintDocument)document).Cancelled = true;
+					e.Cancel = true;
 					if ( PrintException != null ) PrintException( ex );
 				}
 			}
@@ -212,8 +214,12 @@ namespace Britetec.VidosLite
 
 					 	SolidBrush b = new SolidBrush( Color.Black );
 
-					 	// The stamp sits just below the scaled image, at its left edge.
-					 	graphics.DrawString( timeStamp, font, b, newDimensions.X, newDimensions.Bottom );
+					 	// The stamp sits just below the scaled image, at its left edge. It is placed by a
+					 	// translation, because Mono's printer graphics read a DrawString point in points,
+					 	// and the translation is undone, because Mono keeps one graphics for all pages.
+					 	graphics.TranslateTransform( newDimensions.X, newDimensions.Bottom );
+					 	graphics.DrawString( timeStamp, font, b, 0, 0 );
+					 	graphics.ResetTransform();
 					 	b.Dispose();
 
 					 	font.Dispose();
