@@ -4,6 +4,7 @@ using System.IO;
 using System.Xml;
 using System.Text;
 using System.Security.Cryptography;
+using System.Runtime.CompilerServices;
 
 namespace Britetec.SystemData
 {
@@ -218,7 +219,8 @@ namespace Britetec.SystemData
 		}
 
 		FileSystemWatcher m_watcherSdb = null;
-		int m_dbChangesCount = 0;
+		// The file's time after the last own write or reload.
+		DateTime m_fileTime;
 
 		System.Timers.Timer m_timer = new System.Timers.Timer();
 		bool m_dbUpToDate = true;
@@ -229,6 +231,7 @@ namespace Britetec.SystemData
 			m_timer.Start();
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		void updateDatabasePriv()
 		{
 			try
@@ -239,8 +242,8 @@ namespace Britetec.SystemData
 			
 				if(i > 0)
 				{
-					m_dbChangesCount+=2;
 					writeCrypt(doc, xd.OuterXml);
+					m_fileTime = File.GetLastWriteTimeUtc(doc);
 					m_dbUpToDate = true;
 					m_timer.Stop();
 					return;
@@ -252,8 +255,8 @@ namespace Britetec.SystemData
 			
 				if(i > 0)
 				{
-					m_dbChangesCount+=2;
 					writeCrypt(doc, xd.OuterXml);
+					m_fileTime = File.GetLastWriteTimeUtc(doc);
 					m_dbUpToDate = true;
 					m_timer.Stop();
 					return;
@@ -263,9 +266,9 @@ namespace Britetec.SystemData
 				XmlTextWriter xtw = new XmlTextWriter(doc, Encoding.UTF8);
 				xtw.Formatting = Formatting.Indented;
 			
-				m_dbChangesCount+=2;
 				xd.Save(xtw);
 				xtw.Close();
+				m_fileTime = File.GetLastWriteTimeUtc(doc);
 			}
 			catch(IOException)
 			{
@@ -408,24 +411,30 @@ namespace Britetec.SystemData
 			this.writeCrypt(filename, xd.OuterXml);
 		}
 		
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void OnSdbFileChanged(object source, FileSystemEventArgs e)
 		{
-			m_dbChangesCount--;
-
-			if (m_dbChangesCount < 0)
+			// A write raises one or more Changed events (under Mono their number varies), so an
+			// edit is external when the file's time is not that of the last own write or reload.
+			// A file still being written fails to load, and its next event tries again.
+			DateTime time = File.GetLastWriteTimeUtc(doc);
+			if (time == m_fileTime)
 			{
-				if (m_dbChangesCount == -2)
-				{
-					m_dbChangesCount = 0;
-   
-					Reload();
+				return;
+			}
+			try
+			{
+				Reload();
+			}
+			catch(Exception)
+			{
+				return;
+			}
+			m_fileTime = time;
 
-					if(dbChangedByExternal != null)
-					{
-						dbChangedByExternal(e.Name);
-					}
-    				
-				}
+			if(dbChangedByExternal != null)
+			{
+				dbChangedByExternal(e.Name);
 			}
 		}
 
