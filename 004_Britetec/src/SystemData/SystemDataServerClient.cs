@@ -843,7 +843,7 @@ namespace Britetec.SystemData
 			}
 			if ((this.pingFailures >= 2) || (pingValue == 0))	// Connection has already been lost, or server is going down:
 			{
-				this.m_client.disconnect();
+				m_client.disconnect();
 				// Stopped before reconnecting so replies still pending are ignored by the Enabled
 				// check above. ConnectResponse restarts it on success.
 				this.m_pingtimer.Stop();
@@ -919,7 +919,7 @@ namespace Britetec.SystemData
 						ServerConnectionChanged(m_urlConnected, oldUrl);
 					}
 
-					this.m_client.registerMessageCallback(new RcpCallback(this.messageCallback));
+					m_client.registerMessageCallback(new RcpCallback(this.messageCallback));
 
 					lock (this)
 					{

@@ -315,7 +315,7 @@ namespace Britetec.VidosLite
                // moves the camera node.
                if ( -1 == xpath.IndexOf("/camera") ) // Quick and Dirty: if event for camera has /camera in the path
                {
-                  GroupList.Add( group, value );                  
+                  GroupList[group] = value;
                }
             }
             else if (xpath.EndsWith("url"))
