@@ -58,7 +58,7 @@ namespace VidosLite.Tests
 		/// <summary>Starts a stand-in and returns its "127.0.0.1:PORT".</summary>
 		string Start()
 		{
-			string root = Path.GetDirectoryName(typeof(ServerTests).Assembly.Location);
+			string root = AppDomain.CurrentDomain.BaseDirectory;
 			while (!File.Exists(Path.Combine(root, "VidosLite.csproj")))
 			{
 				root = Path.GetDirectoryName(root);
