@@ -119,6 +119,14 @@ namespace Britetec.VidosLite
 				new System.Threading.TimerCallback(LightOff),null, 1000, System.Threading.Timeout.Infinite);
 		}
 
+		protected override void OnGotFocus(System.EventArgs e)
+		{
+			// Under Mono the frame itself can get the focus when its form is activated; the keys
+			// belong to the inner box.
+			base.OnGotFocus(e);
+			textBox.Focus();
+		}
+
 		protected override void OnResize(System.EventArgs e)
 		{
 			// Leaves Border on each side plus 6 pixels, e.g. Width 200 with Border 2 gives a
