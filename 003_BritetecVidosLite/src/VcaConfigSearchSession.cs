@@ -19,7 +19,7 @@ namespace Britetec.VidosLite
 		public SearchEvent Event;
 
         private IntPtr vp;
-        private DateTime base2000;
+        private DateTime base2000 = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         /// <summary>
         /// Held in a field so the delegate outlives Start while the native side keeps calling it.
         /// </summary>
@@ -131,7 +131,7 @@ namespace Britetec.VidosLite
         public ConfigEvent Event;
 
         private IntPtr vp;
-        private DateTime base2000;
+        private DateTime base2000 = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         private ConfigSearchCb searchCb;
         
         // we do not use DateTime as parameters becuase the would be in local time and not UTC.
