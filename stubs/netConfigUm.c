@@ -86,7 +86,7 @@ static int setOption(struct option **list, const char *name, const char *value)
 	return 0;
 }
 
-/* Writes the value as UTF-16 (from the UTF-8 Mono passes) into buf of bufSize characters and
+/* Writes the value as UTF-16 (from the UTF-8 Mono passes) into buf of bufSize bytes and
  * returns its length in characters, or -1 for an unknown option. */
 static int getOption(struct option *list, const char *name, unsigned short *buf, int bufSize)
 {
@@ -94,9 +94,9 @@ static int getOption(struct option *list, const char *name, unsigned short *buf,
 	int n = 0;
 	while (list && name && strcmp(list->name, name))
 		list = list->next;
-	if (!list || !name || !buf || bufSize <= 0)
+	if (!list || !name || !buf || bufSize < 2)
 		return -1;
-	for (s = (const unsigned char *)list->value; *s && n < bufSize - 2; ) {
+	for (s = (const unsigned char *)list->value; *s && n < bufSize / 2 - 2; ) {
 		unsigned c = *s++;
 		int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
 		if (more)
