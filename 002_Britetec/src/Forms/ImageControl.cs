@@ -60,8 +60,12 @@ namespace Britetec.Forms {
 			if (bitmap == null)
 				return;
 
+			// A transparent corner gives the key: Mono reads every clear pixel as 0, .NET keeps
+			// the colour stored under it.
+			Rectangle tile = images.ImageRectangle(imageIndex);
+			Color corner = bitmap.GetPixel(tile.Left, tile.Top);
 			Size = images.ImageSize;
-			Region = BitmapToRegion.Convert(bitmap, images.ImageRectangle(imageIndex), Color.Transparent);
+			Region = BitmapToRegion.Convert(bitmap, tile, corner.A == 0 ? corner : Color.Transparent);
 			Invalidate();
 		}
 
