@@ -1339,7 +1339,9 @@ namespace Britetec.Forms
         
         /// <summary>
         /// A left press is a click at level 0, so it can toggle an expander as well as select. A
-        /// press that leaves a node selected under the pointer arms the drag box for ItemDrag.
+        /// plain press on a node of an extended selection is deferred to the mouse-up, so a drag
+        /// takes the whole selection. A press that leaves a node selected under the pointer arms
+        /// the drag box for ItemDrag.
         /// </summary>
         protected override void OnMouseDown(MouseEventArgs e)
         {
@@ -1347,7 +1349,10 @@ namespace Britetec.Forms
             if(e.Button == MouseButtons.Left)
             {
                 Point pos = new Point(e.X, e.Y);
-                this.SelectAt(pos, 0);
+                deferSelect = SelectionMode == SelectionMode.MultiExtended
+                    && Control.ModifierKeys == Keys.None && this.IsSelectedAt(pos);
+                if(!deferSelect)
+                    this.SelectAt(pos, 0);
                 Size dragSize = SystemInformation.DragSize;
                 dragBoxFromMouseDown = this.IsSelectedAt(pos)
                     ? new Rectangle(new Point(e.X - dragSize.Width / 2, e.Y - dragSize.Height / 2), dragSize)
