@@ -85,7 +85,9 @@ namespace VidosLite.Tests
 			Label content = new Label();
 			PopupWindowHelper helper = new PopupWindowHelper();
 			helper.ShowPopup(content, owner, new Point(0, 0));
-			Cursor.Position = new Point(5, 5);
+			Cursor.Position = owner.PointToScreen(new Point(200, 200));
+			for (DateTime end = DateTime.Now.AddMilliseconds(300); DateTime.Now < end; System.Threading.Thread.Sleep(20))
+				Application.DoEvents();
 			bool veto = true, closed = false;
 			Point at = Point.Empty;
 			helper.PopupCancel += delegate(object s, PopupCancelEventArgs e) { at = e.CursorLocation; e.Cancel = veto; };
@@ -93,7 +95,7 @@ namespace VidosLite.Tests
 			Message press = Message.Create(owner.Handle, 0x201, IntPtr.Zero, IntPtr.Zero);
 
 			helper.PreFilterMessage(ref press);
-			Assert.Equal(new Point(5, 5), at);
+			Assert.Equal(owner.PointToScreen(new Point(200, 200)), at);
 			Assert.False(closed || content.IsDisposed);
 			veto = false;
 			helper.PreFilterMessage(ref press);
