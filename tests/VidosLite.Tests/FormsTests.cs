@@ -162,13 +162,14 @@ namespace VidosLite.Tests
 			TreeNode folder = new TreeNode("Folder");
 			foreach (string name in new string[] { "A", "B", "C" })
 				folder.Nodes.Add(new TreeNode(name));
+			folder.Nodes.Item(1).Nodes.Add(new TreeNode("S"));
 			tree.Nodes.Add(folder);
 			tree.Nodes.Add(new TreeNode("Z"));
 			return tree;
 		}
 
 		[Fact]
-		public void TreeClickExpandsAndSelectsAndTheDownKeyMovesOn()
+		public void TreeClickExpandsAndSelectsAndTheDownKeyGoesToTheNextShownRow()
 		{
 			TreeView tree = Tree(SelectionMode.One);
 			int changed = 0;
@@ -183,9 +184,19 @@ namespace VidosLite.Tests
 			Mouse(tree, "OnMouseUp", 100, 2 * row + row / 2);
 			Assert.Equal("B", tree.SelectedNode.Text);
 			Assert.Equal(1, changed);
+			Mouse(tree, "OnMouseDown", 22, 2 * row + row / 2);
+			string path = "";
+			for (int i = 0; i < 3; i++)
+			{
+				Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.Down));
+				path += tree.SelectedNode.Text;
+			}
+			Assert.Equal("SCZ", path);
+			Assert.Equal(4, changed);
+			Mouse(tree, "OnMouseDown", 12, row / 2);
+			Mouse(tree, "OnMouseDown", 100, row / 2);
 			Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.Down));
-			Assert.Equal("C", tree.SelectedNode.Text);
-			Assert.Equal(2, changed);
+			Assert.Equal("Z", tree.SelectedNode.Text);
 			form.Dispose();
 		}
 
@@ -199,12 +210,12 @@ namespace VidosLite.Tests
 			int y = 2 * tree.LineHeight + tree.LineHeight / 2;
 			tree.Nodes.Item(0).IsExpanded = true;
 			Raise(tree, "OnKeyPress", new KeyPressEventArgs((char)1));
-			Assert.Equal(5, tree.SelectedNodes.Count);
+			Assert.Equal(6, tree.SelectedNodes.Count);
 
 			Mouse(tree, "OnMouseDown", 100, y);
 			Mouse(tree, "OnMouseMove", 100, y + 20);
 			Assert.Same(tree.SelectedNodes, dragged);
-			Assert.Equal(5, tree.SelectedNodes.Count);
+			Assert.Equal(6, tree.SelectedNodes.Count);
 			Mouse(tree, "OnMouseUp", 100, y);
 			Assert.Equal(1, tree.SelectedNodes.Count);
 			Assert.Equal("B", tree.SelectedNodes.Item(0).Text);

@@ -1531,7 +1531,7 @@ namespace Britetec.Forms
 					return -1;
 				}
 				count ++;
-				if(node.Nodes.Count > 0)
+				if(node.IsExpanded)
 				{
 					count = getSelectedLine(node.Nodes, count, ref line);
 				}
@@ -1540,10 +1540,11 @@ namespace Britetec.Forms
 		}
 
 		/// <summary>
-		/// Returns the number of nodes if the line is not reached, else 9999 or a negative number
+		/// Returns the number of rows passed if the line is not reached, else 9999 or a negative number
 		/// </summary>
 		private int setSelectedLine(TreeNodeCollection nodes, int count)
 		{
+			int rows = count;
 			// Counts down through the same row order; the node reached when count drops below zero
 			// becomes the selection. 9999 tells the callers the selection is done.
 			foreach(TreeNode node in nodes)
@@ -1556,7 +1557,7 @@ namespace Britetec.Forms
 					this.SelectedNode = node;
 					return 9999;
 				}
-				if(node.Nodes.Count > 0)
+				if(node.IsExpanded)
 				{
 					count -= setSelectedLine(node.Nodes, count);
 				}
@@ -1565,7 +1566,7 @@ namespace Britetec.Forms
 					return count;
 				}
 			}
-			return nodes.Count;
+			return rows - count;
 		}
 
 		/// <summary>
