@@ -1,0 +1,95 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Britetec;
+using Britetec.VidosLite;
+using Xunit;
+using TreeView = Britetec.Forms.TreeView;
+
+namespace VidosLite.Tests
+{
+	public class NetworkTests
+	{
+		// A tree built by the program's Database from a system database file with these devices.
+		static TreeView Tree(string devices)
+		{
+			new Britetec.Translator("nonexistent-prefix");
+			string path = Path.GetTempFileName();
+			File.WriteAllText(path, "<system><devices>" + devices + "</devices></system>");
+			TreeView tv = new TreeView();
+			tv.CreateControl();
+			new Database(tv, path);
+			return tv;
+		}
+
+		static void Pump(Func<bool> done)
+		{
+			for (DateTime end = DateTime.Now.AddSeconds(20); !done() && DateTime.Now < end; Thread.Sleep(20))
+				Application.DoEvents();
+		}
+
+		[Fact]
+		public void UnansweredHostIsMarkedAndAnswerClearsMark()
+		{
+			TreeView tv = Tree("<device id='1'><url>http://127.0.0.1:81</url><camera id='1'><name>here</name></camera></device>"
+				+ "<device id='2'><url>cam.invalid</url><camera id='1'><name>gone</name></camera></device>");
+			CameraNode here = Database.GetCameraNode("/system/devices/device[@id='1']/camera[@id='1']");
+			CameraNode gone = Database.GetCameraNode("/system/devices/device[@id='2']/camera[@id='1']");
+			Image defect = Appearance.GetImage("Attribut_defekt.png");
+			Assert.NotNull(defect);
+			here.OverlayIcon = defect;
+			here.VJmissedTimes = 3;
+
+			new TreeViewChecker(tv);
+			Pump(() => gone.OverlayIcon != null);
+
+			Assert.Same(defect, gone.OverlayIcon);
+			Assert.Equal(3, gone.VJmissedTimes);
+			Assert.Null(here.OverlayIcon);
+		}
+
+		[Fact]
+		public void SnapshotIsLoadedAndNewerOneRaisesSnapshotChangedAgain()
+		{
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			HttpListener camera = new HttpListener();
+			camera.Prefixes.Add("http://127.0.0.1:" + port + "/");
+			camera.Start();
+			ArrayList requested = ArrayList.Synchronized(new ArrayList());
+			new Thread(() => {
+				while (camera.IsListening) {
+					HttpListenerContext c = camera.GetContext();
+					requested.Add(c.Request.RawUrl);
+					using (Bitmap picture = new Bitmap(10 + requested.Count, 8))
+						picture.Save(c.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Png);
+					c.Response.Close();
+				}
+			}) { IsBackground = true }.Start();
+
+			Tree("<device id='1'><url>http://127.0.0.1:" + port + "</url>"
+				+ "<camera id='1'><name>one</name></camera><camera id='2'><name>two</name></camera></device>");
+			ArrayList shown = new ArrayList();
+			foreach (string line in new[] { "1", "2" }) {
+				CameraNode node = Database.GetCameraNode("/system/devices/device[@id='1']/camera[@id='" + line + "']");
+				Assert.Equal("http://127.0.0.1:" + port, node.Url);
+				node.SnapshotChanged += delegate { shown.Add(node.Snapshot); };
+			}
+			Pump(() => shown.Count >= 3);
+			camera.Stop();
+
+			// three changes from two cameras: one of them raised SnapshotChanged again for a newer picture
+			Assert.True(shown.Count >= 3);
+			Assert.True(((Image)shown[0]).Width > 10);
+			Assert.Contains("/snap.jpg", requested.ToArray());
+			Assert.Contains("/snap.jpg?JpegCam=2", requested.ToArray());
+		}
+	}
+}
