@@ -69,7 +69,7 @@ namespace VidosLite.Tests
 					HttpListenerContext c = camera.GetContext();
 					requested.Add(c.Request.RawUrl);
 					using (Bitmap picture = new Bitmap(10 + requested.Count, 8))
-						picture.Save(c.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Png);
+						picture.Save(c.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
 					c.Response.Close();
 				}
 			}) { IsBackground = true }.Start();
