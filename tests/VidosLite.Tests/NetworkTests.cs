@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using Britetec;
 using Britetec.VidosLite;
 using Xunit;
+using Appearance = Britetec.Appearance;
 using TreeView = Britetec.Forms.TreeView;
 
 namespace VidosLite.Tests
