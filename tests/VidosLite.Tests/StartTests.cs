@@ -1,10 +1,18 @@
 using System;
+using System.Drawing;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 using Britetec.VidosLite;
 using Xunit;
 using TreeView = Britetec.Forms.TreeView;
 using TreeNode = Britetec.Forms.TreeNode;
+using Timer = System.Windows.Forms.Timer;
+
+// The window tests share the one GUI thread of the test run.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace VidosLite.Tests
 {
@@ -57,6 +65,70 @@ namespace VidosLite.Tests
 			Assert.Equal(Screen.PrimaryScreen.Bounds.Size, form.Size);
 			Menu(form, 1, 0).PerformClick();
 			Assert.Equal(FormBorderStyle.Sizable, form.FormBorderStyle);
+			form.Close();
+		}
+
+		[Fact]
+		public void SelectedCameraSnapshotIsShownAndPrintedWithAPreview()
+		{
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			HttpListener camera = new HttpListener();
+			camera.Prefixes.Add("http://127.0.0.1:" + port + "/");
+			camera.Start();
+			new Thread(() => {
+				while (camera.IsListening)
+				{
+					HttpListenerContext c = camera.GetContext();
+					using (Bitmap picture = new Bitmap(40, 10))
+					using (Graphics g = Graphics.FromImage(picture))
+					{
+						g.Clear(Color.White);
+						picture.Save(c.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+					}
+					c.Response.Close();
+				}
+			}) { IsBackground = true }.Start();
+			string path = Path.GetTempFileName();
+			File.WriteAllText(path, "<system><devices><device id='1'><url>http://127.0.0.1:" + port
+				+ "</url><camera id='1'><name>Door</name></camera></device></devices></system>");
+
+			MainForm form = MainForm.Start(new string[] { path });
+			form.Show();
+			TreeView tree = Find<TreeView>(form);
+			CameraNode door = (CameraNode)tree.Nodes.Item(0);
+			tree.SelectedNode = door;
+			for (int i = 0; i < 100 && door.Snapshot == null; i++)
+				Pump(100);
+			Assert.NotNull(door.Snapshot);
+
+			// The snapshot is scaled into the panel with black bars above and below.
+			Panel panel = Find<Panel>(form);
+			Bitmap shown = new Bitmap(panel.Width, panel.Height);
+			panel.DrawToBitmap(shown, panel.ClientRectangle);
+			Assert.Equal(Color.Black.ToArgb(), shown.GetPixel(panel.Width / 2, 2).ToArgb());
+			Assert.True(shown.GetPixel(panel.Width / 2, panel.Height / 2).R > 200);
+
+			bool previewed = false;
+			Timer timer = new Timer();
+			timer.Interval = 500;
+			timer.Tick += delegate {
+				foreach (Form f in Application.OpenForms)
+					if (f is PrintPreviewDialog)
+					{
+						previewed = true;
+						timer.Stop();
+						f.Close();
+						return;
+					}
+			};
+			timer.Start();
+			Menu(form, 0, 0).PerformClick();
+			Assert.True(previewed);
+			Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "VidosLite_snapshot.jpg")));
+			camera.Stop();
 			form.Close();
 		}
 
