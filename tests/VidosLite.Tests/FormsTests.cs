@@ -115,8 +115,13 @@ namespace VidosLite.Tests
 			button.Click += delegate { events += "click "; };
 			Form form = Show(button);
 			Assert.Equal(new Size(23, 23), button.Size);
-			Assert.False(button.Region.IsVisible(0, 0));
-			Assert.True(button.Region.IsVisible(11, 11));
+			// A strip with clear edges gives a button shaped to its opaque pixels.
+			Bitmap strip = new Bitmap(40, 10);
+			using (Graphics g = Graphics.FromImage(strip))
+				g.FillRectangle(Brushes.Red, 2, 2, 6, 6);
+			ImageButton shaped = new ImageButton(strip, null, 4);
+			Assert.False(shaped.Region.IsVisible(0, 0));
+			Assert.True(shaped.Region.IsVisible(5, 5));
 
 			Raise(button, "OnMouseEnter", EventArgs.Empty);
 			Assert.Equal(1, button.ImageIndex);
