@@ -1339,7 +1339,9 @@ namespace Britetec.Forms
         
         /// <summary>
         /// A left press is a click at level 0, so it can toggle an expander as well as select. A
-        /// press that leaves a node selected under the pointer arms the drag box for ItemDrag.
+        /// plain press on a node of an extended selection is deferred to the mouse-up, so a drag
+        /// takes the whole selection. A press that leaves a node selected under the pointer arms
+        /// the drag box for ItemDrag.
         /// </summary>
         protected override void OnMouseDown(MouseEventArgs e)
         {
@@ -1347,7 +1349,10 @@ namespace Britetec.Forms
             if(e.Button == MouseButtons.Left)
             {
                 Point pos = new Point(e.X, e.Y);
-                this.SelectAt(pos, 0);
+                deferSelect = SelectionMode == SelectionMode.MultiExtended
+                    && Control.ModifierKeys == Keys.None && this.IsSelectedAt(pos);
+                if(!deferSelect)
+                    this.SelectAt(pos, 0);
                 Size dragSize = SystemInformation.DragSize;
                 dragBoxFromMouseDown = this.IsSelectedAt(pos)
                     ? new Rectangle(new Point(e.X - dragSize.Width / 2, e.Y - dragSize.Height / 2), dragSize)
@@ -1526,7 +1531,7 @@ namespace Britetec.Forms
 					return -1;
 				}
 				count ++;
-				if(node.Nodes.Count > 0)
+				if(node.IsExpanded)
 				{
 					count = getSelectedLine(node.Nodes, count, ref line);
 				}
@@ -1535,10 +1540,11 @@ namespace Britetec.Forms
 		}
 
 		/// <summary>
-		/// Returns the number of nodes if the line is not reached, else 9999 or a negative number
+		/// Returns the number of rows passed if the line is not reached, else 9999 or a negative number
 		/// </summary>
 		private int setSelectedLine(TreeNodeCollection nodes, int count)
 		{
+			int rows = count;
 			// Counts down through the same row order; the node reached when count drops below zero
 			// becomes the selection. 9999 tells the callers the selection is done.
 			foreach(TreeNode node in nodes)
@@ -1551,7 +1557,7 @@ namespace Britetec.Forms
 					this.SelectedNode = node;
 					return 9999;
 				}
-				if(node.Nodes.Count > 0)
+				if(node.IsExpanded)
 				{
 					count -= setSelectedLine(node.Nodes, count);
 				}
@@ -1560,7 +1566,7 @@ namespace Britetec.Forms
 					return count;
 				}
 			}
-			return nodes.Count;
+			return rows - count;
 		}
 
 		/// <summary>
