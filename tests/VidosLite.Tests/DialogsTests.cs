@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System.Drawing.Printing;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -161,41 +160,59 @@ namespace VidosLite.Tests
 			Assert.Contains(seen.GetRange(click, seen.Count - click), o => o > 0 && o < 1);
 		}
 
-		/// <summary>
-		/// Needs a CUPS default printer of cups-pdf, which writes to ~/PDF. A failed start is
-		/// caused by a CUPS server that does not exist. Mono reads the printers once a process
-		/// while none are found, and CUPS its server once a thread, so that part comes first, on
-		/// its own thread.
-		/// </summary>
-		[Fact]
-		public void PrintsAPagePerFileAndReportsAFailedStart()
+		static string Picture()
 		{
 			string picture = Path.Combine(dir, "snap.png");
 			Bitmap bitmap = new Bitmap(64, 48);
 			Graphics.FromImage(bitmap).Clear(Color.Red);
 			bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
+			return picture;
+		}
 
-			Exception reported = null, thrown = null;
+		/// <summary>
+		/// Starting fails when there is no CUPS server. Mono keeps the printers it has found in
+		/// static fields and CUPS its server per thread, so this runs in a domain and thread of its own.
+		/// </summary>
+		[Fact]
+		public void FailedPrintStartIsReportedAndPrintDoesNotThrow()
+		{
+			AppDomain domain = AppDomain.CreateDomain("NoCups", null, AppDomain.CurrentDomain.SetupInformation);
+			domain.SetData("picture", Picture());
+			domain.DoCallBack(PrintWithoutCups);
+			Assert.Equal("reported InvalidPrinterException", domain.GetData("result"));
+			AppDomain.Unload(domain);
+		}
+
+		static void PrintWithoutCups()
+		{
 			Thread thread = new Thread(() => {
-				Environment.SetEnvironmentVariable("CUPS_SERVER", Path.Combine(dir, "nocups"));
+				Environment.SetEnvironmentVariable("CUPS_SERVER", "/nonexistent/cups.sock");
+				string result = "not reported";
 				try
 				{
 					SnapshotPrinter printer = new SnapshotPrinter();
-					printer.PrintException += e => reported = e;
-					printer.ImageFilename = picture;
+					printer.PrintException += e => result = "reported " + e.GetType().Name;
+					printer.ImageFilename = (string)AppDomain.CurrentDomain.GetData("picture");
 					printer.Print(false);
 				}
 				catch (Exception e)
 				{
-					thrown = e;
+					result = "thrown " + e.GetType().Name;
 				}
 				Environment.SetEnvironmentVariable("CUPS_SERVER", null);
+				AppDomain.CurrentDomain.SetData("result", result);
 			});
 			thread.Start();
 			thread.Join();
-			Assert.Null(thrown);
-			Assert.IsType<InvalidPrinterException>(reported);
+		}
 
+		/// <summary>
+		/// Needs a CUPS default printer of cups-pdf, which writes to ~/PDF.
+		/// </summary>
+		[Fact]
+		public void PrintFileGivesAPdfPageWithThePicture()
+		{
+			Picture();
 			string pdfs = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
 			DateTime start = DateTime.Now.AddSeconds(-1);
 			SnapshotPrinter.PrintFile(dir, "snap.png", false);
