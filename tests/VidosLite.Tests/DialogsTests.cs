@@ -111,7 +111,9 @@ namespace VidosLite.Tests
 			Later(300, () => Click(DialogResult.Cancel));
 			Assert.Null(new ShadowGetTextBox("Door", "Name", MessageBoxButtons.OKCancel).showForm());
 			Later(500, () => { Find<TextBox>(t => true).Text = "Gate"; SendKeys.SendWait("{ENTER}"); });
+			Timer guard = Later(5000, () => Find<ShadowGetTextBox>(f => true).Close());
 			Assert.Equal("Gate", new ShadowGetTextBox("Door", "Name", MessageBoxButtons.OK).showForm());
+			guard.Dispose();
 		}
 
 		[Fact]
