@@ -219,7 +219,7 @@ namespace Britetec.SystemData
 		}
 
 		FileSystemWatcher m_watcherSdb = null;
-		// The file's time after the last own write or reload.
+		// The file's time after the last own write or external reload.
 		DateTime m_fileTime;
 
 		System.Timers.Timer m_timer = new System.Timers.Timer();
