@@ -219,8 +219,8 @@ namespace Britetec.SystemData
 		}
 
 		FileSystemWatcher m_watcherSdb = null;
-		// The file's time after the last own write or external reload.
-		DateTime m_fileTime;
+		// The file's content after the last own write or reload.
+		string m_fileText;
 
 		System.Timers.Timer m_timer = new System.Timers.Timer();
 		bool m_dbUpToDate = true;
@@ -243,7 +243,7 @@ namespace Britetec.SystemData
 				if(i > 0)
 				{
 					writeCrypt(doc, xd.OuterXml);
-					m_fileTime = File.GetLastWriteTimeUtc(doc);
+					m_fileText = File.ReadAllText(doc);
 					m_dbUpToDate = true;
 					m_timer.Stop();
 					return;
@@ -256,7 +256,7 @@ namespace Britetec.SystemData
 				if(i > 0)
 				{
 					writeCrypt(doc, xd.OuterXml);
-					m_fileTime = File.GetLastWriteTimeUtc(doc);
+					m_fileText = File.ReadAllText(doc);
 					m_dbUpToDate = true;
 					m_timer.Stop();
 					return;
@@ -268,7 +268,7 @@ namespace Britetec.SystemData
 			
 				xd.Save(xtw);
 				xtw.Close();
-				m_fileTime = File.GetLastWriteTimeUtc(doc);
+				m_fileText = File.ReadAllText(doc);
 			}
 			catch(IOException)
 			{
@@ -415,22 +415,23 @@ namespace Britetec.SystemData
 		private void OnSdbFileChanged(object source, FileSystemEventArgs e)
 		{
 			// A write raises one or more Changed events (under Mono their number varies), so an
-			// edit is external when the file's time is not that of the last own write or reload.
-			// A file still being written fails to load, and its next event tries again.
-			DateTime time = File.GetLastWriteTimeUtc(doc);
-			if (time == m_fileTime)
-			{
-				return;
-			}
+			// edit is external when the file's content is not that of the last own write or
+			// reload. A file still being written fails to load, and its next event tries again.
+			string text;
 			try
 			{
+				text = File.ReadAllText(doc);
+				if (text == m_fileText)
+				{
+					return;
+				}
 				Reload();
 			}
 			catch(Exception)
 			{
 				return;
 			}
-			m_fileTime = time;
+			m_fileText = text;
 
 			if(dbChangedByExternal != null)
 			{
