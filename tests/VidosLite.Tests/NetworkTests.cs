@@ -54,33 +54,44 @@ namespace VidosLite.Tests
 			Assert.Null(here.OverlayIcon);
 		}
 
-		[Fact]
-		public void SnapshotIsLoadedAndNewerOneRaisesSnapshotChangedAgain()
+		// A camera on 127.0.0.1: every request gets a white JPEG one pixel wider than the last.
+		internal static HttpListener Camera(ArrayList requested, out string url)
 		{
 			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
 			HttpListener camera = new HttpListener();
-			camera.Prefixes.Add("http://127.0.0.1:" + port + "/");
+			camera.Prefixes.Add(url + "/");
 			camera.Start();
-			ArrayList requested = ArrayList.Synchronized(new ArrayList());
 			new Thread(() => {
 				while (camera.IsListening) {
 					HttpListenerContext c = camera.GetContext();
 					requested.Add(c.Request.RawUrl);
-					using (Bitmap picture = new Bitmap(10 + requested.Count, 8))
+					using (Bitmap picture = new Bitmap(20 + requested.Count, 8))
+					using (Graphics g = Graphics.FromImage(picture)) {
+						g.Clear(Color.White);
 						picture.Save(c.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+					}
 					c.Response.Close();
 				}
 			}) { IsBackground = true }.Start();
+			return camera;
+		}
 
-			Tree("<device id='1'><url>http://127.0.0.1:" + port + "</url>"
+		[Fact]
+		public void SnapshotIsLoadedAndNewerOneRaisesSnapshotChangedAgain()
+		{
+			ArrayList requested = ArrayList.Synchronized(new ArrayList());
+			string url;
+			HttpListener camera = Camera(requested, out url);
+
+			Tree("<device id='1'><url>" + url + "</url>"
 				+ "<camera id='1'><name>one</name></camera><camera id='2'><name>two</name></camera></device>");
 			ArrayList shown = new ArrayList();
 			foreach (string line in new[] { "1", "2" }) {
 				CameraNode node = Database.GetCameraNode("/system/devices/device[@id='1']/camera[@id='" + line + "']");
-				Assert.Equal("http://127.0.0.1:" + port, node.Url);
+				Assert.Equal(url, node.Url);
 				node.SnapshotChanged += delegate { shown.Add(node.Snapshot); };
 			}
 			Pump(() => shown.Count >= 3);
@@ -88,7 +99,7 @@ namespace VidosLite.Tests
 
 			// three changes from two cameras: one of them raised SnapshotChanged again for a newer picture
 			Assert.True(shown.Count >= 3);
-			Assert.True(((Image)shown[0]).Width > 10);
+			Assert.True(((Image)shown[0]).Width > 20);
 			Assert.Contains("/snap.jpg", requested.ToArray());
 			Assert.Contains("/snap.jpg?JpegCam=2", requested.ToArray());
 		}

@@ -1,9 +1,8 @@
 using System;
+using System.Collections;
 using System.Drawing;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using System.Windows.Forms;
 using Britetec.VidosLite;
 using Xunit;
@@ -71,28 +70,10 @@ namespace VidosLite.Tests
 		[Fact]
 		public void SelectedCameraSnapshotIsShownAndPrintedWithAPreview()
 		{
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			HttpListener camera = new HttpListener();
-			camera.Prefixes.Add("http://127.0.0.1:" + port + "/");
-			camera.Start();
-			new Thread(() => {
-				while (camera.IsListening)
-				{
-					HttpListenerContext c = camera.GetContext();
-					using (Bitmap picture = new Bitmap(40, 10))
-					using (Graphics g = Graphics.FromImage(picture))
-					{
-						g.Clear(Color.White);
-						picture.Save(c.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
-					}
-					c.Response.Close();
-				}
-			}) { IsBackground = true }.Start();
+			string url;
+			HttpListener camera = NetworkTests.Camera(new ArrayList(), out url);
 			string path = Path.GetTempFileName();
-			File.WriteAllText(path, "<system><devices><device id='1'><url>http://127.0.0.1:" + port
+			File.WriteAllText(path, "<system><devices><device id='1'><url>" + url
 				+ "</url><camera id='1'><name>Door</name></camera></device></devices></system>");
 
 			MainForm form = MainForm.Start(new string[] { path });
