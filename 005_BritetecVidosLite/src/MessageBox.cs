@@ -189,7 +189,9 @@ namespace Britetec.VidosLite
 			// Every button wired to this handler must carry a DialogResult in Tag, or the cast
 			// throws.
 			result = (DialogResult)((Control)sender).Tag;
-			// Disposing the form ends its ShowDialog.
+			// Closing the form ends its ShowDialog; Mono enables the other windows again only on a
+			// close, not when a shown dialog is just disposed.
+			Close();
 			Dispose(true);
 		}
 

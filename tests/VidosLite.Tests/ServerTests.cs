@@ -186,6 +186,30 @@ namespace VidosLite.Tests
 		}
 
 		[Fact]
+		public void MainWindowShowsTheLostConnectionAndCloses()
+		{
+			MainForm form = MainForm.Start(new string[] { "alice", "secret", Start() });
+			form.Show();
+			string shown = null;
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+			timer.Interval = 200;
+			timer.Tick += delegate {
+				foreach (Form f in Application.OpenForms)
+					if (f is Britetec.VidosLite.MessageBox)
+					{
+						timer.Stop();
+						shown = ((Britetec.VidosLite.MessageBox)f).Text;
+						((IButtonControl)f.AcceptButton).PerformClick();
+						return;
+					}
+			};
+			timer.Start();
+			server.Kill();
+			WaitFor(() => form.IsDisposed);
+			Assert.Equal("Connection to server lost.", shown);
+		}
+
+		[Fact]
 		public void FormatStatusPushedByServerIsDecoded()
 		{
 			client = Login(Start());
