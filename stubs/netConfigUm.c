@@ -354,6 +354,17 @@ static void *configSearchThread(void *arg)
 	return NULL;
 }
 
+static struct search *newSearch(const char *url, int track, unsigned t0, unsigned t1, void *cbData)
+{
+	struct search *s = calloc(1, sizeof *s);
+	s->url = dupstr(url);
+	s->track = track;
+	s->t0 = t0;
+	s->t1 = t1;
+	s->cbData = cbData;
+	return s;
+}
+
 static struct search *startSearch(struct search *s, void *(*run)(void *))
 {
 	pthread_t thread;
@@ -375,18 +386,13 @@ void *VUPL_startSearch(const char *url, int track, const void *config, int confi
 	struct search *s;
 	if (!cb)
 		return NULL;
-	s = calloc(1, sizeof *s);
-	s->url = dupstr(url);
-	s->track = track;
+	s = newSearch(url, track, t0, t1, cbData);
 	s->layer = layer;
 	if (config && configLen > 0) {
 		s->config = malloc(configLen);
 		memcpy(s->config, config, configLen);
 		s->configLen = configLen;
 	}
-	s->t0 = t0;
-	s->t1 = t1;
-	s->cbData = cbData;
 	s->cb = cb;
 	return startSearch(s, searchThread);
 }
@@ -421,12 +427,7 @@ void *VUPL_startConfigSearch(const char *url, int track, unsigned t0, unsigned t
 	struct search *s;
 	if (!cb)
 		return NULL;
-	s = calloc(1, sizeof *s);
-	s->url = dupstr(url);
-	s->track = track;
-	s->t0 = t0;
-	s->t1 = t1;
-	s->cbData = cbData;
+	s = newSearch(url, track, t0, t1, cbData);
 	s->configCb = cb;
 	return startSearch(s, configSearchThread);
 }

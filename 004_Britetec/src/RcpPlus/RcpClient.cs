@@ -135,18 +135,7 @@ namespace Britetec.RcpPlus
 		/// </summary>
 		public void disconnect()
 		{
-			ArrayList dropped;
-			lock (this)
-			{
-				closed = true;
-				dropped = new ArrayList(pending.Values);
-				pending.Clear();
-				if (tcp != null)
-				{
-					tcp.Close();
-				}
-			}
-			foreach (Request request in dropped)
+			foreach (Request request in Close())
 			{
 				request.timer.Dispose();
 				if (request.input != null)
@@ -195,7 +184,7 @@ namespace Britetec.RcpPlus
 					return;
 				}
 			}
-			Complete(request, new RcpHeader(opCode, RcpHeader.Failed, RcpHeader.Failed), new byte[0]);
+			Fail(request);
 		}
 
 		private void Run()
@@ -246,20 +235,27 @@ namespace Britetec.RcpPlus
 			}
 
 			// The connection failed or ended: every request still waiting gets its failure reply.
-			ArrayList failed;
+			foreach (Request request in Close())
+			{
+				Fail(request);
+			}
+		}
+
+		/// <summary>
+		/// Marks the client closed, closes the connection and takes the requests still waiting.
+		/// </summary>
+		private ArrayList Close()
+		{
 			lock (this)
 			{
 				closed = true;
-				failed = new ArrayList(pending.Values);
+				ArrayList waiting = new ArrayList(pending.Values);
 				pending.Clear();
 				if (tcp != null)
 				{
 					tcp.Close();
 				}
-			}
-			foreach (Request request in failed)
-			{
-				Complete(request, new RcpHeader(request.opCode, RcpHeader.Failed, RcpHeader.Failed), new byte[0]);
+				return waiting;
 			}
 		}
 
@@ -268,8 +264,13 @@ namespace Britetec.RcpPlus
 			Request request = Take((uint)seq);
 			if (request != null)
 			{
-				Complete(request, new RcpHeader(request.opCode, RcpHeader.Failed, RcpHeader.Failed), new byte[0]);
+				Fail(request);
 			}
+		}
+
+		private void Fail(Request request)
+		{
+			Complete(request, new RcpHeader(request.opCode, RcpHeader.Failed, RcpHeader.Failed), new byte[0]);
 		}
 
 		private Request Take(uint seq)
