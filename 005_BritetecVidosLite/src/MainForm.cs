@@ -96,6 +96,7 @@ namespace Britetec.VidosLite
 			if (args.Length == 1)
 			{
 				database = new Database(cameraTree, Path.GetFullPath(args[0]));
+				database.dbReloadEvent += new DBReloadEvent(database_dbReloadEvent);
 				return;
 			}
 
@@ -106,6 +107,7 @@ namespace Britetec.VidosLite
 			serverClient = new SystemDataServerClient(urls, args.Length > 0 ? args[0] : "", args.Length > 1 ? args[1] : "");
 			serverClient.ConnectionLost += new SystemDataServerClient.ConnectionLostEvent(serverClient_ConnectionLost);
 			database = new Database(cameraTree, serverClient);
+			database.dbReloadEvent += new DBReloadEvent(database_dbReloadEvent);
 		}
 
 		private void serverClient_ConnectionLost(string message)
@@ -227,12 +229,24 @@ namespace Britetec.VidosLite
 			treeViewChecker = new TreeViewChecker(cameraTree);
 		}
 
-		/// <summary>
-		/// Only the selected camera is subscribed; reading its Url first lets it request snapshots.
-		/// </summary>
 		private void cameraTree_SelectedNodesChanged(object sender, System.EventArgs e)
 		{
-			CameraNode camera = cameraTree.SelectedNode as CameraNode;
+			ShowCamera(cameraTree.SelectedNode as CameraNode);
+		}
+
+		/// <summary>
+		/// A reload replaces every camera node, so the shown camera is dropped.
+		/// </summary>
+		private void database_dbReloadEvent()
+		{
+			ShowCamera(null);
+		}
+
+		/// <summary>
+		/// Only the shown camera is subscribed; reading its Url first lets it request snapshots.
+		/// </summary>
+		private void ShowCamera(CameraNode camera)
+		{
 			if (camera == shownCamera)
 				return;
 

@@ -122,6 +122,14 @@ namespace VidosLite.Tests
 			ImageButton shaped = new ImageButton(strip, null, 4);
 			Assert.False(shaped.Region.IsVisible(0, 0));
 			Assert.True(shaped.Region.IsVisible(5, 5));
+			// A real click, through the control's message handling, raises Click once.
+			int shapedClicks = 0;
+			shaped.Click += delegate { shapedClicks++; };
+			form.Controls.Add(shaped);
+			MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+			foreach (int message in new int[] { 0x201, 0x202 })
+				wndProc.Invoke(shaped, new object[] { Message.Create(shaped.Handle, message, (IntPtr)(0x202 - message), (IntPtr)(5 << 16 | 5)) });
+			Assert.Equal(1, shapedClicks);
 
 			Raise(button, "OnMouseEnter", EventArgs.Empty);
 			Assert.Equal(1, button.ImageIndex);
@@ -202,6 +210,16 @@ namespace VidosLite.Tests
 			Mouse(tree, "OnMouseDown", 100, row / 2);
 			Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.Down));
 			Assert.Equal("Z", tree.SelectedNode.Text);
+			// Six shown rows in a window of three: the keys scroll within the bar's range.
+			Mouse(tree, "OnMouseDown", 12, row / 2);
+			tree.Height = 3 * row;
+			tree.Refresh();
+			Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.End));
+			Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.PageDown));
+			Assert.Equal(4, tree.scrollBar.Value);
+			Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.Home));
+			Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.PageUp));
+			Assert.Equal(0, tree.scrollBar.Value);
 			form.Dispose();
 		}
 

@@ -109,6 +109,13 @@ namespace VidosLite.Tests
 			Menu(form, 0, 0).PerformClick();
 			Assert.True(previewed);
 			Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "VidosLite_snapshot.jpg")));
+
+			// An external edit reloads the tree, and the old camera leaves the pane.
+			File.WriteAllText(path, File.ReadAllText(path).Replace("Door", "Gate"));
+			for (int i = 0; i < 50 && tree.Nodes.Item(0).Text != "Gate"; i++)
+				Pump(100);
+			panel.DrawToBitmap(shown, panel.ClientRectangle);
+			Assert.Equal(Color.Black.ToArgb(), shown.GetPixel(panel.Width / 2, panel.Height / 2).ToArgb());
 			camera.Stop();
 			form.Close();
 		}

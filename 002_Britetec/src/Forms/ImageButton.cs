@@ -51,7 +51,7 @@ namespace Britetec.Forms {
 			SetStyle(ControlStyles.StandardClick, false);
 		}
 
-		public ImageButton(Image image, Image icon, int tileCount) : base() {
+		public ImageButton(Image image, Image icon, int tileCount) : this() {
 			// We use the passed image as the entire image set, with a
 			// specific image (icon) overlaid.
 			if (icon != null) {

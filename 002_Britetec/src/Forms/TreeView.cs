@@ -1593,8 +1593,7 @@ namespace Britetec.Forms
 					this.setScrollValue( 0 );
 					break;
 				case (int) Keys.End:
-					// 9999 stands for "past the end". The built-in scroll bar clamps it to its
-					// Maximum; the other scroll bar is passed the value unchanged.
+					// 9999 stands for "past the end"; setScrollValue clamps it to the bar's Maximum.
 					this.setScrollValue( 9999 );
 					break;
 				case (int) Keys.PageUp:
@@ -1628,13 +1627,13 @@ namespace Britetec.Forms
 		}
 
 		/// <summary>
-		/// Only the built-in scroll bar clamps the value, and only while it is visible. When it is
-		/// hidden the call does nothing.
+		/// Both scroll bars clamp the value to their range. The built-in scroll bar takes it only
+		/// while it is visible; when it is hidden the call does nothing.
 		/// </summary>
 		private void setScrollValue(int val)
 		{
 			if(this.scrollBar != null)
-				this.scrollBar.Value = val;
+				this.scrollBar.Value = Math.Max(this.scrollBar.Minimum, Math.Min(this.scrollBar.Maximum, val));
 			else if(this.winScrollBar.Visible)
 			{
 				if(val < this.winScrollBar.Minimum)
