@@ -9,6 +9,10 @@
 #include <string.h>
 #include <pthread.h>
 #include <unistd.h>
+#include <sys/time.h>
+
+/* Native times count seconds from 1 January 2000 UTC, which is this many Unix seconds. */
+#define BASE2000 946684800
 
 typedef void (*invalidate_cb)(void *p, int x, int y, int dx, int dy);
 typedef void (*alarm_cb)(void *p, unsigned time1, unsigned time2, int flags, int states);
@@ -236,7 +240,18 @@ static void setState(struct view *v, int state)
 		v->conState(v->cbData, state);
 }
 
-/* There is no camera to reach: a url goes Connecting, then Online; null goes Offline. */
+/* Reports the view's alarm state at the current time: with no video behind it, no alarm. */
+static void reportAlarm(struct view *v)
+{
+	struct timeval now;
+	if (!v->alarm)
+		return;
+	gettimeofday(&now, NULL);
+	v->alarm(v->cbData, (unsigned)(now.tv_sec - BASE2000), (unsigned)(now.tv_usec / 1000), 0, 0);
+}
+
+/* There is no camera to reach: a url goes Connecting, then Online and reports the alarm state;
+ * null goes Offline. */
 void vp_connectVca(struct view *v, const char *url, int line)
 {
 	if (!v)
@@ -247,6 +262,7 @@ void vp_connectVca(struct view *v, const char *url, int line)
 	if (url) {
 		setState(v, CONNECTING);
 		setState(v, ONLINE);
+		reportAlarm(v);
 	} else
 		setState(v, OFFLINE);
 	repaint(v);

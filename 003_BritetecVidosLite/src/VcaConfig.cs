@@ -28,6 +28,7 @@ namespace Britetec.VidosLite
         private DetectorModes detectorMode;
         private int displayMode;
         private int level = 0;
+        private DateTime base2000 = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         public string Url;
         public ConfigTagEvent ConfigTagChanged;
         public AlarmStateEvent AlarmStateChanged;
@@ -65,7 +66,9 @@ namespace Britetec.VidosLite
             }
             // Starts in object mode with display flags 0x2FF, which is VCD (0xFF) plus
             // DetectorAreas (0x200), at level 0.
-            vp_setMode(vp, DetectorModes.Object, 0x2FF, 0);
+            detectorMode = DetectorModes.Object;
+            displayMode = 0x2FF;
+            vp_setMode(vp, detectorMode, displayMode, level);
             this.SizeChanged += new System.EventHandler(this.VcaConfig_SizeChanged);
         }
         
@@ -307,8 +310,14 @@ namespace Britetec.VidosLite
 
         public delegate void AlarmStateEvent (DateTime time, int flags, int states);
 
+        /// <summary>
+        /// Native time is whole seconds from base2000 in time1 plus milliseconds in time2.
+        /// </summary>
         private void handleAlarm (IntPtr p, uint time1, uint time2, int flags, int states)
         {
+            if(AlarmStateChanged != null) {
+                AlarmStateChanged(base2000.AddSeconds(time1).AddMilliseconds(time2), flags, states);
+            }
         }
 
         public delegate void ConfigTagEvent (byte[] tags);

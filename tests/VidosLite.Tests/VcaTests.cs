@@ -23,11 +23,18 @@ namespace VidosLite.Tests
 			using (VcaConfig vc = VcaConfig.CreateVcaConfig(1, (uint)VcaConfig.AlgorithmId.SafeSens100, "EN")) {
 				form.Controls.Add(vc);
 				form.Show();
+				vc.Level = 2;
+				Assert.Equal(VcaConfig.DetectorModes.Object, vc.DetectorMode);
+				Assert.Equal(0x2FF, vc.DisplayMode);
 				string states = "";
 				vc.ConnectionStateChanged += delegate(VcaConfig.ConnectionStates s) { states += s + "=" + vc.ConnectionState + " "; };
+				List<DateTime> alarms = new List<DateTime>();
+				vc.AlarmStateChanged += delegate(DateTime t, int flags, int alarmStates) { alarms.Add(t); };
 				vc.Connect("rtsp://camera.invalid/", 1);
 				vc.Disconnect();
 				Assert.Equal("Connecting=Connecting Online=Online Offline=Offline ", states);
+				Assert.Single(alarms);
+				Assert.InRange(alarms[0], DateTime.UtcNow.AddSeconds(-5), DateTime.UtcNow);
 
 				vc.Configuration = new byte[] { 1, 2, 3 };
 				Assert.Equal(new byte[] { 1, 2, 3 }, vc.Configuration);
