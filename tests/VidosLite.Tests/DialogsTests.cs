@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -63,6 +64,22 @@ namespace VidosLite.Tests
 					controls.Add(child);
 			}
 			return null;
+		}
+
+		/// <summary>
+		/// Edits the file as another program does: write puts the new content into a copy, which cp
+		/// then writes over the file. Mono checks file sharing within its own process only, so a
+		/// write from this process would refuse the file's watcher its read until the file closes,
+		/// and no change event comes after that.
+		/// </summary>
+		internal static void EditExternally(string file, Action<string> write)
+		{
+			string copy = file + ".edit";
+			write(copy);
+			ProcessStartInfo cp = new ProcessStartInfo("cp", "\"" + copy + "\" \"" + file + "\"");
+			cp.UseShellExecute = false;
+			Process.Start(cp).WaitForExit();
+			File.Delete(copy);
 		}
 
 		static void Click(DialogResult tag)
@@ -304,7 +321,7 @@ namespace VidosLite.Tests
 
 			string changed = null;
 			db.dbChangedByExternal += name => changed = name;
-			new SystemDataFileClient().writeCrypt(file, "<system><devices><device id=\"3\"><name>Hall</name></device></devices></system>");
+			EditExternally(file, copy => new SystemDataFileClient().writeCrypt(copy, "<system><devices><device id=\"3\"><name>Hall</name></device></devices></system>"));
 			for (int i = 0; i < 50 && changed == null; i++)
 				Thread.Sleep(100);
 			Assert.Equal("testvdb.xml", changed);
@@ -325,7 +342,7 @@ namespace VidosLite.Tests
 			Database database = new Database(tree, file);
 			Assert.Equal(1, tree.Nodes.Count);
 
-			File.WriteAllText(file, "<system><devices>" + string.Format(device, 1, "A") + string.Format(device, 2, "B") + "</devices></system>");
+			EditExternally(file, copy => File.WriteAllText(copy, "<system><devices>" + string.Format(device, 1, "A") + string.Format(device, 2, "B") + "</devices></system>"));
 			for (int i = 0; i < 50 && tree.Nodes.Count == 1; i++)
 				Pump(100);
 			Assert.Equal(2, tree.Nodes.Count);

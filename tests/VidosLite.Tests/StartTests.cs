@@ -111,7 +111,8 @@ namespace VidosLite.Tests
 			Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "VidosLite_snapshot.jpg")));
 
 			// An external edit reloads the tree, and the old camera leaves the pane.
-			File.WriteAllText(path, File.ReadAllText(path).Replace("Door", "Gate"));
+			string edited = File.ReadAllText(path).Replace("Door", "Gate");
+			DialogsTests.EditExternally(path, copy => File.WriteAllText(copy, edited));
 			for (int i = 0; i < 50 && tree.Nodes.Item(0).Text != "Gate"; i++)
 				Pump(100);
 			panel.DrawToBitmap(shown, panel.ClientRectangle);
