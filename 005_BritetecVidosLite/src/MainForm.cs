@@ -96,17 +96,17 @@ namespace Britetec.VidosLite
 			if (args.Length == 1)
 			{
 				database = new Database(cameraTree, Path.GetFullPath(args[0]));
-				database.dbReloadEvent += new DBReloadEvent(database_dbReloadEvent);
-				return;
 			}
+			else
+			{
+				ArrayList urls = new ArrayList();
+				for (int i = 2; i < args.Length; i++)
+					urls.Add(args[i]);
 
-			ArrayList urls = new ArrayList();
-			for (int i = 2; i < args.Length; i++)
-				urls.Add(args[i]);
-
-			serverClient = new SystemDataServerClient(urls, args.Length > 0 ? args[0] : "", args.Length > 1 ? args[1] : "");
-			serverClient.ConnectionLost += new SystemDataServerClient.ConnectionLostEvent(serverClient_ConnectionLost);
-			database = new Database(cameraTree, serverClient);
+				serverClient = new SystemDataServerClient(urls, args.Length > 0 ? args[0] : "", args.Length > 1 ? args[1] : "");
+				serverClient.ConnectionLost += new SystemDataServerClient.ConnectionLostEvent(serverClient_ConnectionLost);
+				database = new Database(cameraTree, serverClient);
+			}
 			database.dbReloadEvent += new DBReloadEvent(database_dbReloadEvent);
 		}
 
