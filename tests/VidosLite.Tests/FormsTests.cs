@@ -85,7 +85,9 @@ namespace VidosLite.Tests
 			Label content = new Label();
 			PopupWindowHelper helper = new PopupWindowHelper();
 			helper.ShowPopup(content, owner, new Point(0, 0));
-			Cursor.Position = owner.PointToScreen(new Point(200, 200));
+			// Taken once: the window manager may still move the owner after this.
+			Point inside = owner.PointToScreen(new Point(200, 200));
+			Cursor.Position = inside;
 			for (DateTime end = DateTime.Now.AddMilliseconds(300); DateTime.Now < end; System.Threading.Thread.Sleep(20))
 				Application.DoEvents();
 			bool veto = true, closed = false;
@@ -95,7 +97,7 @@ namespace VidosLite.Tests
 			Message press = Message.Create(owner.Handle, 0x201, IntPtr.Zero, IntPtr.Zero);
 
 			helper.PreFilterMessage(ref press);
-			Assert.Equal(owner.PointToScreen(new Point(200, 200)), at);
+			Assert.Equal(inside, at);
 			Assert.False(closed || content.IsDisposed);
 			veto = false;
 			helper.PreFilterMessage(ref press);
