@@ -16,6 +16,7 @@ namespace Britetec.VidosLite
     {
 		private System.ComponentModel.Container components = null;
         private IntPtr vp = IntPtr.Zero;
+        private GCHandle self;
         /// <summary>
         /// The four callback delegates live in fields so the garbage collector does not collect
         /// them while the native library still holds their function pointers.
@@ -51,9 +52,10 @@ namespace Britetec.VidosLite
             conStateCb = new ConStateCb(this.handleConnectionState);
 
             // A GCHandle to this control is passed as callback data; the handlers below ignore the
-            // p argument that comes back.
+            // p argument that comes back. It is freed when vp_init fails, or after vp_terminate.
+            self = GCHandle.Alloc(this);
             vp = vp_init(
-                (IntPtr)GCHandle.Alloc(this),
+                (IntPtr)self,
                 viprocId,
                 pluginId,
                 lang,
@@ -62,6 +64,7 @@ namespace Britetec.VidosLite
             // On failure the initial mode and the resize handler are skipped; CreateVcaConfig then
             // returns null.
             if( vp == IntPtr.Zero  ) {
+                self.Free();
                 return;
             }
             // Starts in object mode with display flags 0x2FF, which is VCD (0xFF) plus
@@ -113,6 +116,7 @@ namespace Britetec.VidosLite
                 IntPtr vp2 = vp;
                 vp = IntPtr.Zero;
                 vp_terminate(vp2);
+                self.Free();
             }
 
 			if( disposing )
@@ -262,6 +266,7 @@ namespace Britetec.VidosLite
 							b = new Bitmap(b.Width, b.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 							Graphics g = Graphics.FromImage(b);
 							g.DrawImage(value, 0,0, b.Width, b.Height);
+							g.Dispose();
 							break;
 						default:
 							break;
@@ -276,6 +281,9 @@ namespace Britetec.VidosLite
 							b.PixelFormat);
 					vp_setBgImage(vp, data.Width, data.Height, data.Stride, data.PixelFormat, data.Scan0);
 					b.UnlockBits(data);
+					if( b != value ) {
+						b.Dispose();
+					}
 				}
 				Invalidate();
 			}

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using Britetec.VidosLite;
@@ -51,6 +52,19 @@ namespace VidosLite.Tests
 				vc.BackgroundImage = new Bitmap(8, 8, PixelFormat.Format8bppIndexed);
 				vc.Refresh();
 			}
+			WeakReference disposed = DisposedView();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			GC.Collect();
+			Assert.False(disposed.IsAlive);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static WeakReference DisposedView()
+		{
+			VcaConfig vc = VcaConfig.CreateVcaConfig(1, (uint)VcaConfig.AlgorithmId.SafeSens100, "EN");
+			vc.Dispose();
+			return new WeakReference(vc);
 		}
 
 		[Fact]
