@@ -80,10 +80,13 @@ namespace Britetec.Forms {
 				// previous transform is put back afterwards.
 				Matrix old = g.Transform;
 
-				g.Transform = MatrixFromRect(src, r);
+				Matrix fit = MatrixFromRect(src, r);
+				g.Transform = fit;
 				g.DrawImage(image, src);
 
 				g.Transform = old;
+				fit.Dispose();
+				old.Dispose();
 			}
 			Brush brush = Brushes.Black;
 			// The side bars run the full height; the top and bottom bars span only r's width so

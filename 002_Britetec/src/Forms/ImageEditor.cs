@@ -20,6 +20,7 @@ namespace Britetec.Forms {
 			// The new value is the selected image's name, not an image.
 			if (view.ShowDialog() == DialogResult.OK)
 				newValue = view.SelectedImage;
+			view.Dispose();
 
 			return newValue;
 		}

@@ -103,7 +103,9 @@ namespace Britetec.Forms {
 				dx += img.Width + 1;
 			}
 
-			e.Graphics.DrawString(name, e.Font, new SolidBrush(e.ForeColor), dx, dy);
+			Brush textBrush = new SolidBrush(e.ForeColor);
+			e.Graphics.DrawString(name, e.Font, textBrush, dx, dy);
+			textBrush.Dispose();
 		}
 
 		private void imageList_MeasureItem(object sender, System.Windows.Forms.MeasureItemEventArgs e) {

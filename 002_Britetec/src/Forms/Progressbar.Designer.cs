@@ -127,6 +127,7 @@ namespace Britetec.Forms {
      e.Graphics.DrawImageUnscaled(this.front.right, progressWidth - this.front.right.Width - 1, 1);
     }
    }
+   imAtt.Dispose();
    base.OnPaint (e);
   }
  }

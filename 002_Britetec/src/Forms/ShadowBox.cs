@@ -3,7 +3,7 @@ using System.Windows.Forms;
 namespace Britetec.Forms {
  public class ShadowBox : System.Windows.Forms.ContainerControl {
   private Pen lightColor, darkColor = new Pen(Color.Black);
-  private Color lightColorValue, darkColorValue;
+  private Color lightColorValue = Color.FromArgb(145, 145, 145), darkColorValue = Color.Black;
   private int border = 1;
   public bool Inverse = false;
   public ShadowBox() {
@@ -31,11 +31,11 @@ namespace Britetec.Forms {
   }
   public Color LightEdgeColor {
    get {return lightColorValue;}
-   set {lightColor = new Pen(lightColorValue = value);}
+   set {lightColor.Dispose(); lightColor = new Pen(lightColorValue = value);}
   }
   public Color DarkEdgeColor {
    get {return darkColorValue;}
-   set {darkColor = new Pen(darkColorValue = value);}
+   set {darkColor.Dispose(); darkColor = new Pen(darkColorValue = value);}
   }
   protected override void OnPaint (PaintEventArgs e) {
    base.OnPaint (e);

@@ -31,6 +31,7 @@ namespace Britetec.Forms {
 				if(Width > 180) {
 					Brush textBrush = new SolidBrush(ForeColor);
 					e.Graphics.DrawString(text, Font, textBrush, new RectangleF(6, 4, Width-160, Font.Height+1));
+					textBrush.Dispose();
 				}
       }
     }
