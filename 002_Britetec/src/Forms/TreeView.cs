@@ -541,6 +541,7 @@ namespace Britetec.Forms
             int indent		= level * 10 + 10;
             int curPos		= pos * this.LineHeight;
             Brush textBrush = new System.Drawing.SolidBrush(this.ForeColor);
+            Pen linePen = new System.Drawing.Pen(this.LineColor);
 
             // Draw selection
             if(node.IsSelected || node.IsDragSource)
@@ -553,7 +554,9 @@ namespace Britetec.Forms
                     selStart += node.Icon.Width + (int)this.Font.Size;
                 }
 
-                e.Graphics.FillRectangle(new System.Drawing.SolidBrush(this.SelectColor), selStart, pos * this.LineHeight, this.Width, this.LineHeight);
+                using (Brush selectBrush = new System.Drawing.SolidBrush(this.SelectColor))
+                    e.Graphics.FillRectangle(selectBrush, selStart, pos * this.LineHeight, this.Width, this.LineHeight);
+                textBrush.Dispose();
                 textBrush = new System.Drawing.SolidBrush(this.SelectTextColor);
             }
 
@@ -564,16 +567,16 @@ namespace Britetec.Forms
                 // short horizontal stroke is the minus sign; the vertical stroke, added only when
                 // collapsed, makes it a plus.
                 int center = curPos + (this.LineHeight / 2) - 2;
-                e.Graphics.DrawRectangle(new System.Drawing.Pen(this.LineColor), indent, center, 6, 6);
-                e.Graphics.DrawLine(new System.Drawing.Pen(this.LineColor), indent + 2, center + 3, indent + 4, center + 3);
+                e.Graphics.DrawRectangle(linePen, indent, center, 6, 6);
+                e.Graphics.DrawLine(linePen, indent + 2, center + 3, indent + 4, center + 3);
                 if(!node.IsExpanded)
-                    e.Graphics.DrawLine(new System.Drawing.Pen(this.LineColor), indent + 3, center + 2, indent + 3, center + 4);
+                    e.Graphics.DrawLine(linePen, indent + 3, center + 2, indent + 3, center + 4);
             }
             else if(level > 0 || this.ShowRootLines)
             {
                 int center = curPos + (this.LineHeight / 2);
                 int hindent = indent - 7;
-                e.Graphics.DrawLine(new System.Drawing.Pen(this.LineColor), hindent, center, hindent + TreeView.LineHorOffset + 7, center);
+                e.Graphics.DrawLine(linePen, hindent, center, hindent + TreeView.LineHorOffset + 7, center);
             }
 
             indent += 10;
@@ -622,6 +625,8 @@ namespace Britetec.Forms
             }
             else // Just draw the text
                 e.Graphics.DrawString(node.Text, Font, textBrush, indent, curPos);
+            textBrush.Dispose();
+            linePen.Dispose();
 
             // Children are drawn right below this row, so the rows they return shift every
             // following sibling down.
@@ -652,7 +657,8 @@ namespace Britetec.Forms
             if(level > 0 && lastStart > 0)
             {
                 int indent = level * 10 + 3;
-                e.Graphics.DrawLine(new System.Drawing.Pen(this.LineColor),
+                using (Pen linePen = new System.Drawing.Pen(this.LineColor))
+                    e.Graphics.DrawLine(linePen,
                     indent, pos * this.LineHeight,
                     indent, lastStart * this.LineHeight + (this.LineHeight / 2));
             }
@@ -723,6 +729,8 @@ namespace Britetec.Forms
                     e.Graphics.FillRectangle(toBrush, rcount);
                     rcount.Y += LineHeight;
                 }
+                backcolor.Dispose();
+                zcolor.Dispose();
             }
             else
             {
@@ -940,7 +948,7 @@ namespace Britetec.Forms
 			// which needs level >= 0.
 			int row = this.ClickNodes(pos, this.Nodes, -m_scrollPos, level);
 			// A click below the last row clears the selection.
-			if(pos.Y > row * this.LineHeight)
+			if(pos.Y > (row - m_scrollPos) * this.LineHeight)
 				this.DeselectAll();
 			bool changed = tn != null && this.SelectedNode != tn;
 			if(this.SelectedNode != null && tn == null)
@@ -1109,6 +1117,10 @@ namespace Britetec.Forms
 						}
 					    node.IsSelected = true;
 						m_selectedNode = node;		
+						if(this.SelectedNodes == null)
+							this.SelectedNodes = new TreeNodeCollection();
+						this.SelectedNodes.Clear();
+						this.SelectedNodes.Add(node);
 						if(updateUi)		// Repaint
 							this.Invalidate( Rectangle.FromLTRB( 0, curPos, Width, curPos + LineHeight), false );
 						node.onClick();
@@ -1409,7 +1421,11 @@ namespace Britetec.Forms
 				// Ctrl+A arrives as character code 1.
 				case 1: // ctrl-a
 					if(SelectionMode == SelectionMode.MultiExtended)
+					{
+						if(this.SelectedNodes != null)
+							this.SelectedNodes.Clear();
 						this.selectAll(this.Nodes);
+					}
 					if(this.updateUi)
 						this.Invalidate();
 					break;
@@ -1570,14 +1586,15 @@ namespace Britetec.Forms
 		}
 
 		/// <summary>
-		/// Moves a single selection by offset rows, then scrolls one row down if the old line was
-		/// below the view, or up to the line if it was at or above the top.
+		/// Moves a single selection by offset rows, then scrolls one row down if the new line is
+		/// below the view, or up to the line if it is at or above the top.
 		/// </summary>
 		private void moveSelection(int offset)
 		{
 			int line = 0;
 			this.getSelectedLine(this.Nodes, 0, ref line);
 			this.setSelectedLine(this.Nodes, line + offset);
+			line += offset;
 			if(line - m_scrollPos >= m_visibleCount)
 				this.setScrollValue(m_scrollPos + 1);
 			if(line <= m_scrollPos)
