@@ -23,7 +23,6 @@ namespace VidosLite.Tests
 			string path = Path.GetTempFileName();
 			File.WriteAllText(path, "<system><devices>" + devices + "</devices></system>");
 			TreeView tv = new TreeView();
-			tv.CreateControl();
 			new Database(tv, path);
 			return tv;
 		}
@@ -38,7 +37,8 @@ namespace VidosLite.Tests
 		public void UnansweredHostIsMarkedAndAnswerClearsMark()
 		{
 			TreeView tv = Tree("<device id='1'><url>http://127.0.0.1:81</url><camera id='1'><name>here</name></camera></device>"
-				+ "<device id='2'><url>cam.invalid</url><camera id='1'><name>gone</name></camera></device>");
+				+ "<device id='2'><url>cam.invalid</url><camera id='1'><name>gone</name></camera></device>"
+				+ "<device id='3'><camera id='1'><name>no url</name></camera></device>");
 			CameraNode here = Database.GetCameraNode("/system/devices/device[@id='1']/camera[@id='1']");
 			CameraNode gone = Database.GetCameraNode("/system/devices/device[@id='2']/camera[@id='1']");
 			Image defect = Appearance.GetImage("Attribut_defekt.png");
@@ -46,7 +46,10 @@ namespace VidosLite.Tests
 			here.OverlayIcon = defect;
 			here.VJmissedTimes = 3;
 
+			// started before the tree has its handle, as in a form's constructor: the first pass fails
 			new TreeViewChecker(tv);
+			Thread.Sleep(1500);
+			tv.CreateControl();
 			Pump(() => gone.OverlayIcon != null);
 
 			Assert.Same(defect, gone.OverlayIcon);
@@ -87,7 +90,7 @@ namespace VidosLite.Tests
 			HttpListener camera = Camera(requested, out url);
 
 			Tree("<device id='1'><url>" + url + "</url>"
-				+ "<camera id='1'><name>one</name></camera><camera id='2'><name>two</name></camera></device>");
+				+ "<camera id='1'><name>one</name></camera><camera id='2'><name>two</name></camera></device>").CreateControl();
 			ArrayList shown = new ArrayList();
 			foreach (string line in new[] { "1", "2" }) {
 				CameraNode node = Database.GetCameraNode("/system/devices/device[@id='1']/camera[@id='" + line + "']");

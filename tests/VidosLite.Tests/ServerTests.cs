@@ -238,11 +238,16 @@ namespace VidosLite.Tests
 		public void OwnLeaseIsRenewedAndAnExpiredForeignLeaseIsReset()
 		{
 			client = Login(Start());
-			client.Subscribe(Lease1, delegate { });
+			ArrayList seen = ArrayList.Synchronized(new ArrayList());
+			client.Subscribe("/system/devices/device/lease", delegate(string path, string value) { seen.Add("any " + path); });
+			client.Subscribe(Lease1, delegate(string path, string value) { seen.Add(path); });
 			client.Subscribe(Lease2, delegate { });
 			bool renewed = false, other = false;
 			WaitFor(() => client.GetElement(Lease1 + "/localexp", ref renewed) != null && renewed
 				&& client.GetElement(Lease2 + "/owner", ref other) != null && other);
+			// the update of Lease1 matches both subscriptions of it
+			Assert.Contains("any " + Lease1, seen.ToArray());
+			Assert.Contains(Lease1, seen.ToArray());
 
 			DateTime expiry = DateTime.FromFileTimeUtc(Convert.ToInt64(client.GetElement(Lease1 + "/localexp")));
 			Assert.InRange(expiry, DateTime.UtcNow.AddSeconds(40), DateTime.UtcNow.AddSeconds(46));

@@ -234,6 +234,7 @@ namespace Britetec.SystemData
 		[MethodImpl(MethodImplOptions.Synchronized)]
 		void updateDatabasePriv()
 		{
+			XmlTextWriter xtw = null;
 			try
 			{
 				// Überprüfen ob die Config-Datei verschlüsselt gespeichert werden muss.
@@ -263,7 +264,7 @@ namespace Britetec.SystemData
 				}
 
 
-				XmlTextWriter xtw = new XmlTextWriter(doc, Encoding.UTF8);
+				xtw = new XmlTextWriter(doc, Encoding.UTF8);
 				xtw.Formatting = Formatting.Indented;
 			
 				xd.Save(xtw);
@@ -272,6 +273,10 @@ namespace Britetec.SystemData
 			}
 			catch(IOException)
 			{
+				if(xtw != null)
+				{
+					xtw.Close();
+				}
 				m_dbUpToDate = false;
 				m_timer.Start();
 				return;

@@ -171,8 +171,10 @@ namespace Britetec.SystemData
 					loggedIn = true;
 					break;
 				case 32:
+					m_client.disconnect();
 					throw new NoPrivilegeException();
 				default:
+					m_client.disconnect();
 					break;
 			}
 			if (loggedIn)
@@ -563,7 +565,7 @@ namespace Britetec.SystemData
 				string[] newPath = path.Split(split);
 
 				//Loop through available subscribed Paths - regardless of the path the notification was received
-                foreach (string subscribedPath in this.xpaths.Keys)
+                foreach (string subscribedPath in new ArrayList(this.xpaths.Keys))
 				{
 					bool match = true;
 
@@ -592,14 +594,15 @@ namespace Britetec.SystemData
 					if(match && s == subscribedPathStrings.Length && (i == newPath.Length || (i == newPath.Length-1 && newPath[i].StartsWith("@"))))
 					{
 						ArrayList callbacks = ((ArrayList)this.xpaths[subscribedPath]).Clone() as ArrayList;
-						// The lock is released before the first matching subscriber is called, and
-						// the callback list is copied first, so callbacks may subscribe or
-						// unsubscribe again. Later matches in this loop then run without the lock.
+						// The lock is released while the matching subscribers are called, and the
+						// keys and the callback list are copied first, so callbacks may subscribe or
+						// unsubscribe again. It is taken again for the next subscribed path.
 						Monitor.Exit(this);
 						foreach(Callback cb in callbacks)
 						{
 							cb(path, value);
 						}
+						Monitor.Enter(this);
 					}
 				}
 			}

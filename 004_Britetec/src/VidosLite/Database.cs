@@ -152,13 +152,15 @@ namespace Britetec.VidosLite
 
       /// <summary>
       /// Clears and rebuilds the whole tree from the current configuration, then raises
-      /// dbReloadEvent outside the tree lock.
+      /// dbReloadEvent outside the tree lock. A database file that cannot be opened is thrown to
+      /// the caller; any other failure leaves the tree as far as it was read.
       /// </summary>
       public void Reload()
       {
          lock (TreeView.tvlock)
          {
-            // clear tree and lists
+            // release the camera nodes, clear tree and lists
+            Dispose(TreeView.Nodes);
             TreeView.Nodes.Clear();
             GroupList.Clear();
             UrlList.Clear();
@@ -182,6 +184,10 @@ namespace Britetec.VidosLite
             }
             catch (Exception)
             {
+                if (m_systemData == null)
+                {
+                    throw;
+                }
             }
 
 			TreeView.Sorting = 1;	// the only required sorting: first column, ascending
@@ -205,6 +211,8 @@ namespace Britetec.VidosLite
       public void Dispose()
       {
          Dispose(TreeView.Nodes);
+         timer.Dispose();
+         m_systemData.dbChangedByExternal -= new DBChangedByExternalEvent(OnDBChangedByExternal);
       }
 
       /// <summary>

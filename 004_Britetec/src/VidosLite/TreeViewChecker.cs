@@ -32,8 +32,8 @@ namespace Britetec.VidosLite
 			// Create the timer and set it to 1 second intervals
 			timer = new System.Timers.Timer(1000);
 			timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
-			// Single-shot timer, turned back on only after a full pass. A slow pass therefore
-			// never overlaps the next one, and passes are spaced at least 1 s apart.
+			// Single-shot timer, turned back on only when a pass ends, failed or not. A slow pass
+			// therefore never overlaps the next one, and passes are spaced at least 1 s apart.
 			timer.AutoReset = false;
 			timer.Enabled = true;
 		}
@@ -42,12 +42,18 @@ namespace Britetec.VidosLite
 		private void timer_Elapsed(object sender, ElapsedEventArgs e)
 		{
 			timer.Enabled = false;
-			getDevices(myTreeView.Nodes);
-			for(int i=0; i< deviceIPs.Count; i++)
+			try
 			{
-				doPing(deviceIPs[i] as string);
+				getDevices(myTreeView.Nodes);
+				for(int i=0; i< deviceIPs.Count; i++)
+				{
+					doPing(deviceIPs[i] as string);
+				}
 			}
-			timer.Enabled = true;
+			finally
+			{
+				timer.Enabled = true;
+			}
 		}
 
 		// gets all camera-nodes from TreeView-root
@@ -98,6 +104,11 @@ namespace Britetec.VidosLite
 		// adds CameraNode to Hashtable with index of IP to find all nodes of one device
 		private void addNode(CameraNode cn)
 		{
+			// A camera whose device has no url has no IP (null) and is not pinged.
+			if(cn.IP == null)
+			{
+				return;
+			}
 			if(devices.Contains(cn.IP))
 			{
 				(devices[cn.IP] as ArrayList).Add(cn);
