@@ -385,9 +385,10 @@ namespace Britetec.SystemData
 				byte[] binValue = enc.GetBytes(textValue);
 				binValue = crypt(binValue);
 
-				BinaryWriter binWriter = new BinaryWriter(File.Open(filePath, FileMode.Create));
-				binWriter.Write(binValue);
-				binWriter.Close();
+				using(BinaryWriter binWriter = new BinaryWriter(File.Open(filePath, FileMode.Create)))
+				{
+					binWriter.Write(binValue);
+				}
 			}
 		}
 
