@@ -116,9 +116,11 @@ namespace Britetec {
 			reader.XmlResolver = null;
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
-			doc.Load(reader);
-
-			reader.Close();
+			try {
+				doc.Load(reader);
+			} finally {
+				reader.Close();
+			}
 		
 			string contextName = "";
 			bool contextSet = true;

@@ -86,6 +86,10 @@ namespace VidosLite.Tests
 			InteractiveRectangle r = new InteractiveRectangle();
 			r.Size = new Size(200, 150);
 			r.Min = new Size(10, 10);
+			// A new control's marker is empty: hovering its corner and painting a border work.
+			r.Border = 1;
+			Mouse(r, "Move", 2, 2);
+			Paint(r);
 			r.MarkerRectangle = new Rectangle(50, 40, 100, 50);
 			int changed = 0;
 			r.RectangleChanged += delegate { changed++; };
@@ -115,6 +119,9 @@ namespace VidosLite.Tests
 				Bitmap b = Paint(bar);
 				Assert.Equal(Color.FromArgb(40, 170, 40), b.GetPixel(50, height / 2));
 				Assert.Equal(Color.FromArgb(50, 55, 65), b.GetPixel(150, height / 2));
+				bar.Maximum = 200000000;
+				bar.Value = 100000000;
+				Assert.Equal(Color.FromArgb(40, 170, 40), Paint(bar).GetPixel(50, height / 2));
 			}
 		}
 

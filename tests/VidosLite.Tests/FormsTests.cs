@@ -316,6 +316,8 @@ namespace VidosLite.Tests
 			tabs.DrawToBitmap(shot, new Rectangle(0, 0, 300, 200));
 			Assert.Equal(Color.Lime.ToArgb(), shot.GetPixel(90, 10).ToArgb());
 			Assert.NotEqual(Color.Lime.ToArgb(), shot.GetPixel(30, 10).ToArgb());
+			tabs.TabPages.Add(new TabPage());
+			Assert.Equal(4, tabs.TabPages.Count);
 			form.Dispose();
 		}
 	}

@@ -72,6 +72,7 @@ namespace Britetec.Forms {
 					g.DrawImage(icon, x + offset, y + offset);
 					x += Width;
 				}
+				g.Dispose();
 			} else {
 				// Use the image itself as a set of buttons...
 				images.RawImageSet = image;
@@ -243,8 +244,8 @@ namespace Britetec.Forms {
 		}
 
 		public void PerformClick() {
-			// For a checkable button this sets Checked to the inverse of the state saved at the
-			// last mouse press.
+			// For a checkable button this toggles Checked, as a mouse press and release on it does.
+			checkStateOnMouseDown = Checked;
 			OnClick(EventArgs.Empty);
 		}
 

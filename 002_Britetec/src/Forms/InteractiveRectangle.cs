@@ -7,7 +7,7 @@ namespace Britetec.Forms {
 	// moving of an inner rectangle
 	public class InteractiveRectangle : ContainerControl {
 		private Rectangle markerRectangle;
-		private Pen pen;
+		private Pen pen = new Pen(Color.Empty);
 		private Color foreColor;
 		private int border;
 
@@ -117,9 +117,9 @@ namespace Britetec.Forms {
 				moveY = e.Y;
 			}
 
-			// Height over width in thousandths, kept for corner drags: 200x100 gives 500. The
-			// marker must have nonzero width here.
-			ratio = MarkerRectangle.Height * 1000 / MarkerRectangle.Width;
+			// Height over width in thousandths, kept for corner drags: 200x100 gives 500. A marker
+			// of zero width, such as the empty default, counts as one pixel wide.
+			ratio = MarkerRectangle.Height * 1000 / Math.Max(MarkerRectangle.Width, 1);
 		}
 
 		bool mouseDown;

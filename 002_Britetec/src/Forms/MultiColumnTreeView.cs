@@ -98,12 +98,13 @@ namespace Britetec.Forms {
   {
    Pen lightEdge = new Pen(LightEdgeColor);
    Pen darkEdge = new Pen(DarkEdgeColor);
+   SolidBrush foreBrush = new SolidBrush(ForeColor), headerBrush = new SolidBrush(HeaderColor);
    e.Graphics.DrawLine(darkEdge, 0, 0, 0, Height);
    if (View.ColumnTabs != null) {
     e.Graphics.DrawLine(lightEdge, 0, 0, Width, 0);
     e.Graphics.DrawLine(lightEdge, 0, 0, 0, 20);
     e.Graphics.DrawLine(darkEdge, 0, 19, Width, 19);
-    e.Graphics.FillRectangle(new SolidBrush(HeaderColor), 1, 1, Width - 2, 18);
+    e.Graphics.FillRectangle(headerBrush, 1, 1, Width - 2, 18);
     int i = 0;
     foreach (string header in Headers)
     {
@@ -113,14 +114,14 @@ namespace Britetec.Forms {
      if (i + 1 < Headers.Length)
      {
       RectangleF rect = new RectangleF(View.ColumnTabs[i] + 4, 2, View.ColumnTabs[i + 1] + 4 - View.ColumnTabs[i], Font.Height);
-      e.Graphics.DrawString(header, Font, new SolidBrush(ForeColor), rect);
+      e.Graphics.DrawString(header, Font, foreBrush, rect);
      }
      else
-      e.Graphics.DrawString(header, Font, new SolidBrush(ForeColor), View.ColumnTabs[i] + 4, 2);
+      e.Graphics.DrawString(header, Font, foreBrush, View.ColumnTabs[i] + 4, 2);
      if (View.ColumnTabs[i] > 0)
      {
-      e.Graphics.DrawLine(new Pen(DarkEdgeColor), View.ColumnTabs[i], 0, View.ColumnTabs[i], 20);
-      e.Graphics.DrawLine(new Pen(LightEdgeColor), View.ColumnTabs[i] + 1, 0, View.ColumnTabs[i] + 1, 20);
+      e.Graphics.DrawLine(darkEdge, View.ColumnTabs[i], 0, View.ColumnTabs[i], 20);
+      e.Graphics.DrawLine(lightEdge, View.ColumnTabs[i] + 1, 0, View.ColumnTabs[i] + 1, 20);
      }
      // The sort arrow sits 10 pixels after the header text.
      int x = View.ColumnTabs[i] + 4 + (int)headerWidth.Width + 10;
@@ -141,6 +142,10 @@ namespace Britetec.Forms {
      i++;
     }
    }
+   lightEdge.Dispose();
+   darkEdge.Dispose();
+   foreBrush.Dispose();
+   headerBrush.Dispose();
    base.OnPaint(e);
   }
   /// <summary>

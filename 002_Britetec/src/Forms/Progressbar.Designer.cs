@@ -94,7 +94,7 @@ namespace Britetec.Forms {
      this.progress = 0;
     }
     else {
-     this.progress = ((this.val - this.min) * 100 /(this.max - this.min));
+     this.progress = (int)((long)(this.val - this.min) * 100 /(this.max - this.min));
     }
    }
    else {

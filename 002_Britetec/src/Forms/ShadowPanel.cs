@@ -99,7 +99,8 @@ namespace Britetec.Forms {
       g.DrawLine(tl, r.Left, r.Top, r.Right, r.Top);
       g.DrawLine(br, r.Left, r.Bottom, r.Right, r.Bottom);
       g.DrawLine(br, r.Right, r.Bottom, r.Right, r.Top);
-
+      tl.Dispose();
+      br.Dispose();
     }    
     
     private void StrechImageHorizontally(Graphics g, Image i, int x, int y, int width) {

@@ -182,11 +182,12 @@ namespace Britetec.Forms {
       }
       
       /// <summary>
-      /// Adding here also makes the page a child control, which in turn fires OnControlAdded.
+      /// Adding here also makes the page a child control, which in turn fires OnControlAdded;
+      /// that call has already put a new page in the list, so it is not added twice.
       /// </summary>
       public int Add(TabPage value) {
 				tabControl.Controls.Add(value);
-				return base.List.Add(value);
+				return base.List.Contains(value) ? base.List.IndexOf(value) : base.List.Add(value);
       }
       public void Remove(TabPage value) {
 				base.List.Remove(value);

@@ -180,16 +180,16 @@ namespace Britetec.Forms {
 			mouseDown = false;
 			Invalidate();
 			// Releasing below the halfway line locks the knob in its lower, fixed-speed position;
-			// otherwise AutoReturn snaps the value back to 0.
+			// otherwise the speed is no longer fixed, and AutoReturn snaps the value back to 0.
 			if(m_ImagePosY > (this.Height - m_imageHeight) / 2) {
 				m_ImagePosY = this.Height - m_imageHeight;
 				m_speedFixed = true;
 
 			} else {
+				m_speedFixed = false;
 				if(m_autoReturn == true) {
 					m_ImagePosY = 0;
 					this.Value = 0;
-					m_speedFixed = false;
 				}
 			}
 			base.OnMouseUp(e);
