@@ -22,6 +22,7 @@ namespace Britetec.Forms {
 			}
 			set {
 				foreColor = value;
+				pen.Dispose();
 				pen = new Pen(ForeColor);
 				Invalidate();
 			}
