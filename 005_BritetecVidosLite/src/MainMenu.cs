@@ -88,17 +88,20 @@ namespace Britetec.VidosLite
 			base.OnPaint(e);
 
 			// Layout waits for the first paint because measuring needs a Graphics. Items added
-			// after that get no offset until LayoutMenu runs again.
-			if(offsets == null)
+			// or removed after that are laid out again at the next paint.
+			if(offsets == null || offsets.Length != menuItems.Count)
 				LayoutMenu(e.Graphics);
 
 			Brush fore = new SolidBrush(this.ForeColor);
+			Brush select = new SolidBrush(Appearance.SelectColor);
 			int index = 0;
 			foreach(MenuItem item in menuItems)
 			{
-				e.Graphics.DrawString(item.Text, Appearance.DefaultFont, index == hoveredItem ? new SolidBrush(Appearance.SelectColor) : fore, offsets[index], 0);
+				e.Graphics.DrawString(item.Text, Appearance.DefaultFont, index == hoveredItem ? select : fore, offsets[index], 0);
 				index++;
 			}
+			fore.Dispose();
+			select.Dispose();
 		}
 
 		/// <summary>
@@ -162,6 +165,7 @@ namespace Britetec.VidosLite
 				ContextMenu cm = new ContextMenu(array); 
 				cm.Show(this, new Point(offsets[item], Height));
 				coll.AddRange(array);
+				cm.Dispose();
 			}
 			catch(Exception)
 			{
@@ -177,7 +181,7 @@ namespace Britetec.VidosLite
 		{
 			int left = item > 0 ? offsets[item] : 0;
 			int right = item < offsets.Length - 1 ? offsets[item + 1] : Width;
-			Invalidate(new Region(Rectangle.FromLTRB(left, 0, right, Height)));
+			Invalidate(Rectangle.FromLTRB(left, 0, right, Height));
 		}
 
 		protected override void OnMouseLeave(EventArgs e)

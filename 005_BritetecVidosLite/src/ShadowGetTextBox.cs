@@ -19,8 +19,8 @@ namespace Britetec.VidosLite
 		private Britetec.Forms.ImageButton[] buttons;
 
 		/// <summary>
-		/// Shared by all instances. It holds the typed text after OK or Enter and null after Cancel
-		/// or Escape, and showForm returns it.
+		/// Shared by all instances. It holds the typed text after OK or Enter and null after Cancel,
+		/// Escape or any other close, and showForm returns it.
 		/// </summary>
 		static string myResultText;
 		private ShadowTextBox textBox1;
@@ -169,6 +169,7 @@ namespace Britetec.VidosLite
         /// </summary>
 		public string showForm()
 		{
+			myResultText = null;
 			ShowDialog();
 			return myResultText;
 		}

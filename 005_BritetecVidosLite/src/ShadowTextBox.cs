@@ -20,7 +20,7 @@ namespace Britetec.VidosLite
 
 		public System.Windows.Forms.TextBox textBox;
 
-		private System.Threading.Timer timer = null;
+		private System.Windows.Forms.Timer timer = null;
 
 		public Color BackColorOver;
 		public Color ForeColorOver;
@@ -89,9 +89,11 @@ namespace Britetec.VidosLite
 				timer.Dispose();
 			}
 			
-			// Fires once after 1000 ms; the infinite period means it never repeats.
-			timer = new System.Threading.Timer(
-				new System.Threading.TimerCallback(LightOff),null, 1000, System.Threading.Timeout.Infinite);
+			// Ticks on this control's thread after 1000 ms; LightOff stops it, so it fires once.
+			timer = new System.Windows.Forms.Timer();
+			timer.Interval = 1000;
+			timer.Tick += new System.EventHandler(LightOff);
+			timer.Start();
 
 			OnMouseLeave (e);		
 		}
@@ -115,8 +117,10 @@ namespace Britetec.VidosLite
 				timer.Dispose();
 			}
 			
-			timer = new System.Threading.Timer(
-				new System.Threading.TimerCallback(LightOff),null, 1000, System.Threading.Timeout.Infinite);
+			timer = new System.Windows.Forms.Timer();
+			timer.Interval = 1000;
+			timer.Tick += new System.EventHandler(LightOff);
+			timer.Start();
 		}
 
 		protected override void OnGotFocus(System.EventArgs e)
@@ -171,12 +175,13 @@ namespace Britetec.VidosLite
 		/// <summary>
 		/// Restores the normal colors once the highlight times out.
 		/// </summary>
-		private void LightOff(object state)
+		private void LightOff(object sender, System.EventArgs e)
 		{	
 			if ( timer == null )
 			{
 				return;
 			}
+			timer.Stop();
 			
 			textBox.BackColor = BackColor = BackColorNormal;
 			textBox.ForeColor = ForeColor = ForeColorNormal;
@@ -191,6 +196,10 @@ namespace Britetec.VidosLite
 		{
 			if( disposing )
 			{
+				if ( timer != null )
+				{
+					timer.Dispose();
+				}
 				if(components != null)
 				{
 					components.Dispose();

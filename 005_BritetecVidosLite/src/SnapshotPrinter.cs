@@ -80,6 +80,8 @@ namespace Britetec.VidosLite
 				/// closing the program by displaying a warning about discarding it's Image.
 				m_printController.PrintException -= new MyPrintController.PrintExceptionEvent( m_printController_PrintException );
 
+				printPreviewDialog.Dispose();
+				printDocument.Dispose();
 				if ( components != null )
 				{
 					components.Dispose();
@@ -134,8 +136,8 @@ namespace Britetec.VidosLite
 				try
 				{
 					// If starting the job throws, the job is cancelled (Mono's Print then stops at
-					// once) and Cancelled makes every later page-settings query cancel. The cast
-					// requires the document to be a MyPrintDocument.
+					// once) and Cancelled makes the job's later page-settings queries cancel. The
+					// cast requires the document to be a MyPrintDocument.
 					base.OnStartPrint (document, e);
 				}
 				catch ( Exception ex )
@@ -223,13 +225,13 @@ namespace Britetec.VidosLite
 					 	b.Dispose();
 
 					 	font.Dispose();
-					 	if ( !e.HasMorePages )
-						{
-							// Reset so that the next Print, or a preview render, starts again from
-							// the first file.
-							printedPages = 0;
-						}
 				 	}
+				 	if ( !e.HasMorePages )
+					{
+						// Reset so that the next Print, or a preview render, starts again from
+						// the first file.
+						printedPages = 0;
+					}
 				 }
 			 }
 			 else
@@ -255,6 +257,8 @@ namespace Britetec.VidosLite
 
 		public void Print(bool dialog)
 		{
+			// A start that failed cancelled only its own job.
+			printDocument.Cancelled = false;
 			printDocument.DocumentName = ImageFilename;
 			if ( dialog )
 			{

@@ -171,6 +171,12 @@ namespace VidosLite.Tests
 			Assert.InRange(fileX, 0, 3);
 			Assert.True(viewX > 20, "View is laid out right of File: " + viewX);
 
+			// An item added after the first paint is laid out at the next one.
+			menu.MenuItems.Add(new MenuItem("Help"));
+			Paint(menu);
+			Mouse(menu, "Move", menu.Width - 1, 5);
+			Assert.True(Find(Paint(menu), delegate(Color c) { return c.G > 200 && c.R < 100; }) > viewX, "Help is laid out right of View");
+
 			// ContextMenu.Show blocks while the sub-menu is open; a call posted from another thread
 			// looks at it, then hides it through Mono's internal ContextMenu.Hide.
 			ContextMenu shown = null;

@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Printing;
 using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -140,6 +143,8 @@ namespace VidosLite.Tests
 			Button focus = new Button();
 			ShadowTextBox box = new ShadowTextBox();
 			box.Bounds = new Rectangle(10, 50, 200, 23);
+			bool offThread = false;
+			box.textBox.BackColorChanged += delegate { offThread |= box.InvokeRequired; };
 			form.Controls.Add(focus);
 			form.Controls.Add(box);
 			form.Show();
@@ -153,6 +158,7 @@ namespace VidosLite.Tests
 			Assert.Equal(box.BackColorOver, box.textBox.BackColor);
 			Pump(900);
 			Assert.Equal(box.BackColorNormal, box.textBox.BackColor);
+			Assert.False(offThread, "the colors were set off the window's thread");
 			form.Dispose();
 		}
 
@@ -244,6 +250,16 @@ namespace VidosLite.Tests
 			string text = File.ReadAllText(pdf);
 			Assert.Single(Regex.Matches(text, @"/Type\s*/Page[^s]"));
 			Assert.Contains("/Image", text);
+
+			// Printed again, a list whose last file is missing starts again at the first file. The
+			// pages go to a preview controller here, not to the printer.
+			SnapshotPrinter printer = new SnapshotPrinter();
+			printer.ImageFilenames = new ArrayList(new string[] { Picture(), Path.Combine(dir, "missing.png") });
+			PreviewPrintController pages = new PreviewPrintController();
+			((PrintDocument)typeof(SnapshotPrinter).GetField("printDocument", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(printer)).PrintController = pages;
+			printer.Print(false);
+			printer.Print(false);
+			Assert.Equal(2, pages.GetPreviewPageInfo().Length);
 		}
 
 		[Fact]
