@@ -68,9 +68,9 @@ namespace Britetec.VidosLite
 
 			set
 			{
-				// newIndex holds the index before the change, so the event fires only on a real
+				// oldIndex holds the index before the change, so the event fires only on a real
 				// change.
-				int newIndex = selectedIndex;
+				int oldIndex = selectedIndex;
 				if (items == null)
 				{
 					selectedIndex = -1;
@@ -86,7 +86,7 @@ namespace Britetec.VidosLite
 					selectedIndex = value;
 				}
 				UpdateText();
-				if (selectedIndex != newIndex)
+				if (selectedIndex != oldIndex)
 				{
 					OnSelectedIndexChanged();
 				}
