@@ -40,7 +40,7 @@ namespace Britetec.VidosLite
 			textBox.BackColor = BackColorNormal = Appearance.TextBackColor;
 			textBox.ForeColor = ForeColorNormal = Color.White;
 
-			BackColorOver = Color.FromArgb( 165, 187, 208 );
+			BackColorOver = Appearance.TextEditBackColor;
 			ForeColorOver = Color.Black;
 
 			LightEdgeColor = Appearance.LightEdgeColor;
