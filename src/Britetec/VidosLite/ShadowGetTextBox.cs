@@ -148,7 +148,7 @@ namespace Britetec.VidosLite
 		private void textBox1_KeyPress(object sender, KeyPressEventArgs e)
 		{
 
-			// '\r' is Enter and 27 is Escape. Both close the form, but only Enter keeps the text.
+			// '\r' is Enter. Enter and Escape both close the form, but only Enter keeps the text.
 			if(e.KeyChar == '\r')
 			{
 					
@@ -156,7 +156,7 @@ namespace Britetec.VidosLite
 			Close();
 			
 			}
-			if(e.KeyChar == (char)27)
+			if(e.KeyChar == (char)Keys.Escape)
 			{
 			
 				myResultText = null;
