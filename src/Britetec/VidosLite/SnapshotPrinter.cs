@@ -264,8 +264,7 @@ namespace Britetec.VidosLite
 			{
 				// The preview renders its pages through the same PrintPage handler; the dialog
 				// result is not acted on.
-				DialogResult result = printPreviewDialog.ShowDialog();
-				result.ToString();		
+				printPreviewDialog.ShowDialog();
 			}
 			else
 				printDocument.Print();
