@@ -155,7 +155,7 @@ namespace Britetec.VidosLite
 			{
 				int item = getItem(e.X);
 
-				Menu.MenuItemCollection coll = ((Menu)menuItems[item]).MenuItems;
+				Menu.MenuItemCollection coll = menuItems[item].MenuItems;
 
 				MenuItem[] array = new MenuItem[coll.Count];
 				// The ContextMenu constructor moves these items out of coll, because a MenuItem
