@@ -638,11 +638,11 @@ namespace Britetec.VidosLite
              catch (Exception) { }
          }
 
-         int ipcol = xpath.LastIndexOf("=");
-         int ipcolB = xpath.LastIndexOf("]");
+         int equalsPos = xpath.LastIndexOf("=");
+         int bracketPos = xpath.LastIndexOf("]");
          // The line number is the quoted value of the last id predicate, e.g. "...camera[@id='3']"
          // gives 3.
-         this.line = Convert.ToInt32(xpath.Substring(ipcol + 2, ipcolB - 1 - ipcol - 2), 10);
+         this.line = Convert.ToInt32(xpath.Substring(equalsPos + 2, bracketPos - 1 - equalsPos - 2), 10);
          // End.
 
          if (m_globalCameraID != 0)
@@ -651,9 +651,9 @@ namespace Britetec.VidosLite
             {
                if (s_cameraNodes.Contains(m_globalCameraID))
                {
-                  CameraNode action = s_cameraNodes[m_globalCameraID] as CameraNode;
+                  CameraNode previous = s_cameraNodes[m_globalCameraID] as CameraNode;
                   s_cameraNodes.Remove(m_globalCameraID);
-                  Logger.Log("CameraNode", "Global camera-id not unique: " + action.IP + "/" + action.Line + " and " + IP + "/" + Line + " have id " + m_globalCameraID);
+                  Logger.Log("CameraNode", "Global camera-id not unique: " + previous.IP + "/" + previous.Line + " and " + IP + "/" + Line + " have id " + m_globalCameraID);
                }
                s_cameraNodes.Add(m_globalCameraID, this);
             }
