@@ -232,7 +232,7 @@ namespace Britetec.VidosLite
             // True only when the last path element is a camera element.
             if (xpath.LastIndexOf("/camera") == pathSeparatorPos)
             {
-               XmlNode xnCams = null;
+               XmlNode xnCamera = null;
                XmlNode xnController = null;
                string xpCamName = null;
                string xpGlobalCameraID = "0";
@@ -241,17 +241,17 @@ namespace Britetec.VidosLite
                {
                   XmlDocument xd = new XmlDocument();
 
-                  xnCams = xd.CreateElement("camera");
-                  xnCams.InnerXml = value;
+                  xnCamera = xd.CreateElement("camera");
+                  xnCamera.InnerXml = value;
                   // Splitting the last element on quotes gives e.g. "/camera[@id=", "3", "]", so
                   // the item before last is the id value.
-                  string[] xpaths = xpath.Substring(pathSeparatorPos).Split('\'');
+                  string[] parts = xpath.Substring(pathSeparatorPos).Split('\'');
                   XmlAttribute xa = xd.CreateAttribute("id");
 
-                  xa.InnerText = xpaths[xpaths.Length - 2];
-                  xnCams.Attributes.Append(xa);
+                  xa.InnerText = parts[parts.Length - 2];
+                  xnCamera.Attributes.Append(xa);
 
-                  foreach (XmlNode xn in xnCams.ChildNodes)
+                  foreach (XmlNode xn in xnCamera.ChildNodes)
                   {
                     if (xn.Name == "name")
                     {
@@ -304,7 +304,7 @@ namespace Britetec.VidosLite
                if (null != node)
                {
                   node.Controller = xnController;
-                  node.Parameters = xnCams;
+                  node.Parameters = xnCamera;
 
                }
             }
