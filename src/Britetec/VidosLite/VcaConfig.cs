@@ -169,8 +169,7 @@ namespace Britetec.VidosLite
 
         public int SetOption(string opt, string val)
         {
-            int rv = vp_setOption(vp, opt, val);
-            return rv;
+            return vp_setOption(vp, opt, val);
         }
 
         /// <summary>
