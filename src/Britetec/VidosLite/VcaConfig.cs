@@ -70,7 +70,7 @@ namespace Britetec.VidosLite
             // Starts in object mode with display flags 0x2FF, which is VCD (0xFF) plus
             // DetectorAreas (0x200), at level 0.
             detectorMode = DetectorModes.Object;
-            displayMode = 0x2FF;
+            displayMode = (int)(DisplayModes.VCD | DisplayModes.DetectorAreas);
             vp_setMode(vp, detectorMode, displayMode, level);
             this.SizeChanged += new System.EventHandler(this.VcaConfig_SizeChanged);
         }
