@@ -86,17 +86,17 @@ namespace Britetec.VidosLite
 		}
 
 		// gets sub-FolderNodes and CameraNodes from given root
-		private void checkSubNodes(FolderNode nodes)
+		private void checkSubNodes(FolderNode folder)
 		{
-			for (int i = 0; i < nodes.Nodes.Count; i++)
+			for (int i = 0; i < folder.Nodes.Count; i++)
 			{
-				if(nodes.Nodes.Item(i) as FolderNode != null)
+				if(folder.Nodes.Item(i) as FolderNode != null)
 				{
-					checkSubNodes(nodes.Nodes.Item(i) as FolderNode);
+					checkSubNodes(folder.Nodes.Item(i) as FolderNode);
 				}
-				else if(nodes.Nodes.Item(i) as CameraNode != null)
+				else if(folder.Nodes.Item(i) as CameraNode != null)
 				{
-					addNode(nodes.Nodes.Item(i) as CameraNode);
+					addNode(folder.Nodes.Item(i) as CameraNode);
 				}
 			}
 		}
