@@ -26,10 +26,10 @@ namespace Britetec.Forms {
 			// The scale is taken from dst's width when src is relatively taller and from its
 			// height when src is relatively wider, so src covers dst fully and spills over on one
 			// axis.
-			double scaleDepth = (src.Width * dst.Height > dst.Width * src.Height ? 0 : 1);
+			double widthWeight = (src.Width * dst.Height > dst.Width * src.Height ? 0 : 1);
 
-			double scale = scaleDepth * dst.Width / src.Width +
-			               (1 - scaleDepth) * dst.Height / src.Height;
+			double scale = widthWeight * dst.Width / src.Width +
+			               (1 - widthWeight) * dst.Height / src.Height;
 			// The overlap caps how far the result may spill past dst: at most 1/(1-overlap) times
 			// dst per axis. With 0 the image fits inside dst; from 1 upward there is no cap.
 			// Example: src 200x100, dst 100x100, overlap 0.1 gives scale 0.555 and a result of
