@@ -123,7 +123,7 @@ namespace Britetec.Forms {
 			if(range == 0) {
 				return 0;
 			}
-			return (float)(Value - Minimum) / (float)range;
+			return (float)(Value - Minimum) / range;
 		}
 
 		private Rectangle ActiveRectangle {
