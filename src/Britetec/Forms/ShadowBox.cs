@@ -8,7 +8,7 @@ namespace Britetec.Forms {
   public bool Inverse = false;
   public ShadowBox() {
    InitializeComponent();
-   lightColor = new Pen(Color.FromArgb(145, 145, 145));
+   lightColor = new Pen(lightColorValue);
    SetStyle (ControlStyles.ResizeRedraw, true);
   }	
   /// <summary>
