@@ -2,13 +2,13 @@ using System.Drawing;
 using System.Windows.Forms;
 namespace Britetec.Forms {
  public class ShadowBox : System.Windows.Forms.ContainerControl {
-  private Pen lightColor, darkColor = new Pen(Color.Black);
+  private Pen lightPen, darkPen = new Pen(Color.Black);
   private Color lightColorValue = Color.FromArgb(145, 145, 145), darkColorValue = Color.Black;
   private int border = 1;
   public bool Inverse = false;
   public ShadowBox() {
    InitializeComponent();
-   lightColor = new Pen(lightColorValue);
+   lightPen = new Pen(lightColorValue);
    SetStyle (ControlStyles.ResizeRedraw, true);
   }	
   /// <summary>
@@ -31,11 +31,11 @@ namespace Britetec.Forms {
   }
   public Color LightEdgeColor {
    get {return lightColorValue;}
-   set {lightColor.Dispose(); lightColor = new Pen(lightColorValue = value);}
+   set {lightPen.Dispose(); lightPen = new Pen(lightColorValue = value);}
   }
   public Color DarkEdgeColor {
    get {return darkColorValue;}
-   set {darkColor.Dispose(); darkColor = new Pen(darkColorValue = value);}
+   set {darkPen.Dispose(); darkPen = new Pen(darkColorValue = value);}
   }
   protected override void OnPaint (PaintEventArgs e) {
    base.OnPaint (e);
@@ -49,9 +49,9 @@ namespace Britetec.Forms {
     rect.Height -= 1;
     // Inverse swaps which pen draws the top-left and which draws the bottom-right edges.
     if (Inverse)
-     DrawBorder (e.Graphics, rect, lightColor, darkColor);
+     DrawBorder (e.Graphics, rect, lightPen, darkPen);
     else
-     DrawBorder (e.Graphics, rect, darkColor, lightColor);
+     DrawBorder (e.Graphics, rect, darkPen, lightPen);
    }
   }
   private void DrawBorder (Graphics g, Rectangle r, Pen topLeft, Pen bottomRight) {
