@@ -68,7 +68,7 @@ namespace Britetec.Forms {
 				for (int i = 0; i < tileCount; i++) {
 					// The pressed tile and the tiles from 5 onward get the icon one pixel down and
 					// right.
-					int offset = (i == 2 || i > 4) ? 1 : 0;
+					int offset = (i == (int)ButtonState.Pressed || i > 4) ? 1 : 0;
 					g.DrawImage(icon, x + offset, y + offset);
 					x += Width;
 				}
