@@ -185,9 +185,9 @@ namespace Britetec.Forms {
 			UpdateState();
 		}
 
-		public new event EventHandler ButtonDown;
+		public event EventHandler ButtonDown;
 
-		public new event EventHandler ButtonUp;
+		public event EventHandler ButtonUp;
 
 		protected virtual void OnButtonDown() {
 			if (ButtonDown != null)
