@@ -20,11 +20,11 @@ namespace Britetec {
 			}
 		}
 		
-		private static Hashtable translator=null;
+		private static Hashtable translations=null;
 
 		public Translator(string filename) {
-			if(translator == null) {
-				translator = new Hashtable();
+			if(translations == null) {
+				translations = new Hashtable();
 			}
 
 			// The LANG variable comes first; its value is used as it is, so a value such as
@@ -49,8 +49,8 @@ namespace Britetec {
 		public Translator(string filename, string _lang) {
 			lang = _lang;
 
-			if(translator == null) {
-				translator = new Hashtable();
+			if(translations == null) {
+				translations = new Hashtable();
 			}
 			// An empty language is treated like a missing one and falls back to the current
 			// culture.
@@ -76,7 +76,7 @@ namespace Britetec {
 		/// or empty, so untranslated texts still show.
 		/// </summary>
 		public static string Translate(string context, string text) {
-			Hashtable sec = (Hashtable)translator[context];
+			Hashtable sec = (Hashtable)translations[context];
 			if(sec == null) {
 				return text;
 			}
@@ -134,7 +134,7 @@ namespace Britetec {
 							contextName = node.InnerText;
 							// A context name seen twice throws on Add and is logged; its messages
 							// then go into a section that is never registered.
-							translator.Add(node.InnerText, section);
+							translations.Add(node.InnerText, section);
 							
 						} else if(node.Name == "message") {
 							contextSet = false;
