@@ -55,22 +55,22 @@ namespace Britetec.Forms {
       Graphics g = e.Graphics;
 
       if(border > 0) {
-				Rectangle outer1, outer2;
+				Rectangle inner, outer;
 				// The inner frame sits one pixel outside the display area; the outer frame is
 				// grown by the border width, and the light and dark colours swap so the two frames
 				// look bevelled.
-				outer1 = DisplayRectangle;
-				outer1.Offset(-1, -1);
-				outer1.Width += 1;
-				outer1.Height +=1;
+				inner = DisplayRectangle;
+				inner.Offset(-1, -1);
+				inner.Width += 1;
+				inner.Height +=1;
 
-				outer2 = outer1;
-				outer2.Inflate(border, border);
-				outer2.Width -= 1;
-				outer2.Height -= 1;
+				outer = inner;
+				outer.Inflate(border, border);
+				outer.Width -= 1;
+				outer.Height -= 1;
 				
-				DrawBorder(g, outer2, lightColor, darkColor);
-				DrawBorder(g, outer1, darkColor, lightColor);
+				DrawBorder(g, outer, lightColor, darkColor);
+				DrawBorder(g, inner, darkColor, lightColor);
 			} else if(border == 0) {
 				Rectangle outer1;
 				outer1 = DisplayRectangle;
