@@ -35,7 +35,7 @@ namespace Britetec {
 		/// </summary>
 		static Pen s_lightEdgePen = new Pen(Britetec.Appearance.LightEdgeColor);
 		static Pen s_darkEdgePen = new Pen(Britetec.Appearance.DarkEdgeColor);
-		static Brush s_textBrush = new SolidBrush(Color.FromArgb(0xFF, 0xFF, 0xFF));
+		static Brush s_textBrush = new SolidBrush(Color.White);
 		static int s_textOffset = 10;
 
 		protected override void OnPaint(System.Windows.Forms.PaintEventArgs e) {
