@@ -229,7 +229,7 @@ namespace Britetec.Forms
 
                 for(int i=0;i<buffX.Length;i++)
                 {
-                    result=((byte)(buffX[i])).CompareTo((byte)(buffY[i]));
+                    result=buffX[i].CompareTo(buffY[i]);
                     if(result!=0)
                         return result;
                 }
