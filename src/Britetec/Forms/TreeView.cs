@@ -536,7 +536,7 @@ namespace Britetec.Forms
                 this.UpdateInternals();
             }
 
-            int columns		= 1;
+            int rows		= 1;
             // Each level indents by 10 pixels; level 0 starts at 10, level 2 at 30.
             int indent		= level * 10 + 10;
             int curPos		= pos * this.LineHeight;
@@ -631,9 +631,9 @@ namespace Britetec.Forms
             // Children are drawn right below this row, so the rows they return shift every
             // following sibling down.
             if(node.IsExpanded)
-                columns += DrawNodes(e, node.Nodes, pos+1, level+1);
+                rows += DrawNodes(e, node.Nodes, pos+1, level+1);
 
-            return columns;
+            return rows;
         }
 
         /// <summary>
