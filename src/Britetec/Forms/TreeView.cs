@@ -1240,12 +1240,12 @@ namespace Britetec.Forms
                 }
                 if(comparer != null)
                 {
-					TreeNode [] cols= new TreeNode[nodes.Count];
-					nodes.CopyTo(cols, 0);
-					Array.Sort(cols, comparer);
+					TreeNode [] nodeArray= new TreeNode[nodes.Count];
+					nodes.CopyTo(nodeArray, 0);
+					Array.Sort(nodeArray, comparer);
 					// The sorted array goes into a new collection, so the nodes field passed by
 					// ref is replaced instead of reordered in place.
-					nodes = new TreeNodeCollection(cols);
+					nodes = new TreeNodeCollection(nodeArray);
                 }
             }
 			catch(Exception)
