@@ -352,18 +352,18 @@ namespace Britetec.Forms
             }
         }
 
-        private void SelectNode(TreeNode selectedNode, TreeNode parentNode)
+        private void SelectNode(TreeNode selectedNode, TreeNode node)
         {
-            if (selectedNode == parentNode)
+            if (selectedNode == node)
             {
-                parentNode.IsSelected = true;
-                SelectedNodes.Add(parentNode);
+                node.IsSelected = true;
+                SelectedNodes.Add(node);
             }
             else
             {
-                parentNode.IsSelected = false;
+                node.IsSelected = false;
             }
-            foreach (TreeNode child in parentNode.Nodes)
+            foreach (TreeNode child in node.Nodes)
                 SelectNode(selectedNode, child);
         }
 
