@@ -1472,7 +1472,7 @@ namespace Britetec.Forms
 					
 					TreeNodeCollection nodeCol = null;
 
-					// The event carries only SelectedNode; the collection built above is not
+					// The event carries only SelectedNode; the collection built below is not
 					// passed on.
 					if(SelectedNode!=null || SelectedNodes!=null)
 					{
