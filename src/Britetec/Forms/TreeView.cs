@@ -711,23 +711,23 @@ namespace Britetec.Forms
         {
             if (ZebraCross)
             {
-                Rectangle rcount = this.ClientRectangle;
+                Rectangle row = this.ClientRectangle;
                  
-                rcount.Height = LineHeight;
+                row.Height = LineHeight;
                 bool even = false;
 
                 Brush backcolor = new SolidBrush(BackColor);
                 Brush zcolor = new SolidBrush(ZebraColor);
 
-                rcount.Y = 0;
+                row.Y = 0;
                 Brush toBrush;
-                while (rcount.Top <= ClientRectangle.Bottom)
+                while (row.Top <= ClientRectangle.Bottom)
                 {
                     toBrush = even ? backcolor : zcolor;
                     even = !even;
 
-                    e.Graphics.FillRectangle(toBrush, rcount);
-                    rcount.Y += LineHeight;
+                    e.Graphics.FillRectangle(toBrush, row);
+                    row.Y += LineHeight;
                 }
                 backcolor.Dispose();
                 zcolor.Dispose();
