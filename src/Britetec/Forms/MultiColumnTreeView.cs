@@ -108,7 +108,7 @@ namespace Britetec.Forms {
     int i = 0;
     foreach (string header in Headers)
     {
-     SizeF headerWidth = e.Graphics.MeasureString(header, Font);
+     SizeF headerSize = e.Graphics.MeasureString(header, Font);
      // Every header but the last is clipped to the space before the next tab. The last one is
      // drawn without a bound.
      if (i + 1 < Headers.Length)
@@ -124,7 +124,7 @@ namespace Britetec.Forms {
       e.Graphics.DrawLine(lightEdge, View.ColumnTabs[i] + 1, 0, View.ColumnTabs[i] + 1, 20);
      }
      // The sort arrow sits 10 pixels after the header text.
-     int x = View.ColumnTabs[i] + 4 + (int)headerWidth.Width + 10;
+     int x = View.ColumnTabs[i] + 4 + (int)headerSize.Width + 10;
      int y = 6;
      // A positive Sorting draws a downward triangle and a negative one draws it upward.
      if (View.Sorting == i + 1)
