@@ -229,7 +229,7 @@ namespace Britetec.Forms
 
                 for(int i=0;i<buffX.Length;i++)
                 {
-                    result=((byte)(buffX[i])).CompareTo((byte)(buffY[i]));
+                    result=buffX[i].CompareTo(buffY[i]);
                     if(result!=0)
                         return result;
                 }
@@ -352,18 +352,18 @@ namespace Britetec.Forms
             }
         }
 
-        private void SelectNode(TreeNode selectedNode, TreeNode parentNode)
+        private void SelectNode(TreeNode selectedNode, TreeNode node)
         {
-            if (selectedNode == parentNode)
+            if (selectedNode == node)
             {
-                parentNode.IsSelected = true;
-                SelectedNodes.Add(parentNode);
+                node.IsSelected = true;
+                SelectedNodes.Add(node);
             }
             else
             {
-                parentNode.IsSelected = false;
+                node.IsSelected = false;
             }
-            foreach (TreeNode child in parentNode.Nodes)
+            foreach (TreeNode child in node.Nodes)
                 SelectNode(selectedNode, child);
         }
 
@@ -536,7 +536,7 @@ namespace Britetec.Forms
                 this.UpdateInternals();
             }
 
-            int columns		= 1;
+            int rows		= 1;
             // Each level indents by 10 pixels; level 0 starts at 10, level 2 at 30.
             int indent		= level * 10 + 10;
             int curPos		= pos * this.LineHeight;
@@ -631,9 +631,9 @@ namespace Britetec.Forms
             // Children are drawn right below this row, so the rows they return shift every
             // following sibling down.
             if(node.IsExpanded)
-                columns += DrawNodes(e, node.Nodes, pos+1, level+1);
+                rows += DrawNodes(e, node.Nodes, pos+1, level+1);
 
-            return columns;
+            return rows;
         }
 
         /// <summary>
@@ -711,23 +711,23 @@ namespace Britetec.Forms
         {
             if (ZebraCross)
             {
-                Rectangle rcount = this.ClientRectangle;
+                Rectangle row = this.ClientRectangle;
                  
-                rcount.Height = LineHeight;
+                row.Height = LineHeight;
                 bool even = false;
 
                 Brush backcolor = new SolidBrush(BackColor);
                 Brush zcolor = new SolidBrush(ZebraColor);
 
-                rcount.Y = 0;
+                row.Y = 0;
                 Brush toBrush;
-                while (rcount.Top <= ClientRectangle.Bottom)
+                while (row.Top <= ClientRectangle.Bottom)
                 {
                     toBrush = even ? backcolor : zcolor;
                     even = !even;
 
-                    e.Graphics.FillRectangle(toBrush, rcount);
-                    rcount.Y += LineHeight;
+                    e.Graphics.FillRectangle(toBrush, row);
+                    row.Y += LineHeight;
                 }
                 backcolor.Dispose();
                 zcolor.Dispose();
@@ -1240,12 +1240,12 @@ namespace Britetec.Forms
                 }
                 if(comparer != null)
                 {
-					TreeNode [] cols= new TreeNode[nodes.Count];
-					nodes.CopyTo(cols, 0);
-					Array.Sort(cols, comparer);
+					TreeNode [] nodeArray= new TreeNode[nodes.Count];
+					nodes.CopyTo(nodeArray, 0);
+					Array.Sort(nodeArray, comparer);
 					// The sorted array goes into a new collection, so the nodes field passed by
 					// ref is replaced instead of reordered in place.
-					nodes = new TreeNodeCollection(cols);
+					nodes = new TreeNodeCollection(nodeArray);
                 }
             }
 			catch(Exception)
@@ -1472,7 +1472,7 @@ namespace Britetec.Forms
 					
 					TreeNodeCollection nodeCol = null;
 
-					// The event carries only SelectedNode; the collection built above is not
+					// The event carries only SelectedNode; the collection built below is not
 					// passed on.
 					if(SelectedNode!=null || SelectedNodes!=null)
 					{
