@@ -901,7 +901,7 @@ namespace Britetec.SystemData
 		private void ConnectResponse(Object ptr, RcpHeader hdr, RcpInputStream payload)
 		{
 			// Versuche, wenn der Server nicht antwortet
-			if(hdr.action == 0xff)
+			if(hdr.action == RcpHeader.Failed)
 			{
 				m_client.disconnect();
 				Connect((int)ptr + 1);
