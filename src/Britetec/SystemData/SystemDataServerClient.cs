@@ -343,29 +343,29 @@ namespace Britetec.SystemData
 
 		public string GetElement(string path)
 		{
-			XmlNodeList node = this.xd.DocumentElement.SelectNodes(path);		
+			XmlNodeList nodes = this.xd.DocumentElement.SelectNodes(path);		
 
 			// Exactly one match is required; zero or several matches throw XmlException, and
 			// RequestLease relies on that.
-			if (node.Count != 1)
+			if (nodes.Count != 1)
 			{
 				throw new System.Xml.XmlException();
 			}
-			return node.Item(0).InnerXml;
+			return nodes.Item(0).InnerXml;
 		}
 
 
 		public string GetElement(string path, ref bool ok)
 		{
-			XmlNodeList node = this.xd.DocumentElement.SelectNodes(path);		
+			XmlNodeList nodes = this.xd.DocumentElement.SelectNodes(path);		
 
-			if (node.Count != 1)
+			if (nodes.Count != 1)
 			{
 				ok=false;
 				return "";
 			}
             ok = true;
-			return node.Item(0).InnerXml;
+			return nodes.Item(0).InnerXml;
 		}
 
 
