@@ -470,11 +470,11 @@ namespace Britetec.SystemData
 		
 		private void SetElementResponse(Object o, RcpHeader hdr, RcpInputStream ins)
 		{
-			CTag o1 = null;
+			CTag tag = null;
 			// A null tag is replaced with an empty CTag so the events always get a path string,
 			// which is empty when none was given.
-			if(null != o) o1 = (CTag)o;
-			if(null == o1) o1 = new CTag();
+			if(null != o) tag = (CTag)o;
+			if(null == tag) tag = new CTag();
 			bool success = false;
 
 			if (hdr.status == 0)
@@ -483,11 +483,11 @@ namespace Britetec.SystemData
 			}
             if (ChangeReply != null)
             {
-                ChangeReply(o1.STag, success);
+                ChangeReply(tag.STag, success);
             }
             if (ChangeReplyO != null)
             {
-                ChangeReplyO(o1.STag, success, o1.OTag);
+                ChangeReplyO(tag.STag, success, tag.OTag);
             }
         }
 
