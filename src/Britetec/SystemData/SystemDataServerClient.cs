@@ -898,13 +898,13 @@ namespace Britetec.SystemData
 		}
 
 
-		private void ConnectResponse(Object ptr, RcpHeader hdr, RcpInputStream payload)
+		private void ConnectResponse(Object urlNumber, RcpHeader hdr, RcpInputStream payload)
 		{
 			// Versuche, wenn der Server nicht antwortet
 			if(hdr.action == RcpHeader.Failed)
 			{
 				m_client.disconnect();
-				Connect((int)ptr + 1);
+				Connect((int)urlNumber + 1);
 				return;
 			}
 
@@ -914,7 +914,7 @@ namespace Britetec.SystemData
 					this.loggedIn = true;
                     m_pingtimer.Start();
 					string oldUrl = m_urlConnected;
-					m_urlConnected = (string)urls[(int)ptr];
+					m_urlConnected = (string)urls[(int)urlNumber];
 
 					// If new IP ...
 					if((null != ServerConnectionChanged)  && (oldUrl != m_urlConnected))
@@ -949,7 +949,7 @@ namespace Britetec.SystemData
 					break;
 				default:
 					m_client.disconnect();
-					Connect((int)ptr + 1);
+					Connect((int)urlNumber + 1);
 					break;
 			}
 		}
