@@ -548,8 +548,7 @@ namespace Britetec.SystemData
 				
 					int n0 = value.IndexOf('>')+1;
 					int n1 = value.LastIndexOf('<') - n0;
-					string val1 = value.Substring(n0,n1);
-					node.InnerXml= val1;
+					node.InnerXml= value.Substring(n0,n1);
 
 				}
 				else
