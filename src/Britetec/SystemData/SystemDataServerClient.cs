@@ -546,9 +546,9 @@ namespace Britetec.SystemData
 						}
 					}
 				
-					int n0 = value.IndexOf('>')+1;
-					int n1 = value.LastIndexOf('<') - n0;
-					node.InnerXml= value.Substring(n0,n1);
+					int start = value.IndexOf('>')+1;
+					int length = value.LastIndexOf('<') - start;
+					node.InnerXml= value.Substring(start,length);
 
 				}
 				else
