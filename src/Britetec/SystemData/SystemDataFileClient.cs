@@ -371,9 +371,7 @@ namespace Britetec.SystemData
 
 				Encoding enc = Encoding.UTF8;
 	
-				enc.GetString(binValue);
-				string textValue = enc.GetString(binValue);
-				return textValue;
+				return enc.GetString(binValue);
 			}
 		}
 
