@@ -167,22 +167,22 @@ namespace Britetec.SystemData
 				parent = (XmlElement)pl.Item(0);
 			}
 
-			string param = path.Substring(p+1);
+			string nodename = path.Substring(p+1);
 
-			int attr = param.IndexOf('[');
-			string[] attrName = new string[3];
-			if(attr>=0 && param[attr+1] == '@')
+			int attribInd = nodename.IndexOf('[');
+			string[] attribs = new string[3];
+			if(attribInd>=0 && nodename[attribInd+1] == '@')
 			{
-				attrName = param.Split("[]=@\"'".ToCharArray(), 6);
-				param = attrName[0];
+				attribs = nodename.Split("[]=@\"'".ToCharArray(), 6);
+				nodename = attribs[0];
 			}
 
-			XmlElement e = xd.CreateElement(param);
-			if(attr >= 0)
+			XmlElement e = xd.CreateElement(nodename);
+			if(attribInd >= 0)
 			{
 				// Attribut wurde in der Abfrage angefordert. Das wird direkt mit eingefügt.
-				XmlAttribute attribut = xd.CreateAttribute(attrName[2]);
-				attribut.Value = attrName[4];
+				XmlAttribute attribut = xd.CreateAttribute(attribs[2]);
+				attribut.Value = attribs[4];
 				e.SetAttributeNode(attribut);
 			}
 
