@@ -23,13 +23,11 @@ namespace Britetec.SystemData
 		public SystemDataFileClient(string filename)
 		{
 			// Hole die Datei, falls das APP-Config ist muss die entschlüsselt werden.
-			int i = 0;
-			i = filename.IndexOf("AppConfig.xml");
+			int i = filename.IndexOf("AppConfig.xml");
 			string result = "";
 			if(i > 0)
 			{
 				result = readCrypt(filename);
-				i=0;
 				i = result.IndexOf("config");
 				
 				if(i< 0)
@@ -39,7 +37,6 @@ namespace Britetec.SystemData
 			}
 
 			// Hole die Datei, falls das VDB ist muss die entschlüsselt werden.
-			i = 0;
 			i = filename.IndexOf("vdb.xml");
 			
 			if(i > 0)
@@ -238,8 +235,7 @@ namespace Britetec.SystemData
 			try
 			{
 				// Überprüfen ob die Config-Datei verschlüsselt gespeichert werden muss.
-				int i = 0;
-				i = doc.IndexOf("AppConfig.xml");
+				int i = doc.IndexOf("AppConfig.xml");
 			
 				if(i > 0)
 				{
@@ -251,7 +247,6 @@ namespace Britetec.SystemData
 				}
 
 				// Überprüfen ob die vdb-Datei verschlüsselt gespeichert werden muss.
-				i = 0;
 				i = doc.IndexOf("vdb.xml");
 			
 				if(i > 0)
@@ -322,8 +317,7 @@ namespace Britetec.SystemData
 			xd.XmlResolver = null;
 
 			// Überprüfen ob die Config-Datei verschlüsselt gespeichert ist.
-			int i = 0;
-			i = doc.IndexOf("AppConfig.xml");
+			int i = doc.IndexOf("AppConfig.xml");
 			
 			if(i > 0)
 			{
@@ -332,7 +326,6 @@ namespace Britetec.SystemData
 			}
 
 			// Überprüfen ob die vdb-Datei verschlüsselt gespeichert ist.
-			i = 0;
 			i = doc.IndexOf("vdb.xml");
 			
 			if(i > 0)
