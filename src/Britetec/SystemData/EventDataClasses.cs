@@ -46,14 +46,14 @@ namespace Britetec.SystemData
         {
           m_sender = sender;
           m_hdr = hdr;
-          m_step = Convert.ToUInt16(ris.readOctet());
-          m_status = Convert.ToUInt16(ris.readOctet());
+          m_step = ris.readOctet();
+          m_status = ris.readOctet();
           m_progress = ris.readUShort();
           m_ip_digit = ris.readULong();
           m_ip = GetIpAddressString(m_ip_digit);
-          m_target_idx_digit = Convert.ToUInt16(ris.readOctet());
+          m_target_idx_digit = ris.readOctet();
           m_target_idx = m_target_idx_digit.ToString();
-          m_lun_digit = Convert.ToUInt16(ris.readOctet());
+          m_lun_digit = ris.readOctet();
           m_lun = m_lun_digit.ToString();
           m_errorcode = ris.readOctet();
           m_reserved = ris.readOctet();
