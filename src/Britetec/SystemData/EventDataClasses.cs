@@ -67,8 +67,7 @@ namespace Britetec.SystemData
 
       private string GetIpAddressString(uint addr)
       {
-         string result = "";
-         result = ((addr & 0xff000000)>>24).ToString();
+         string result = ((addr & 0xff000000)>>24).ToString();
          result = result + "." + ((addr & 0x00ff0000)>>16).ToString();
          result = result + "." + ((addr & 0x0000ff00)>>8).ToString();
          result = result + "." + (addr & 0x000000ff).ToString();
