@@ -928,9 +928,7 @@ namespace Britetec.SystemData
 						// Sende, wenn reconnect,  subscribe für alle "root"-Pfade an die Message-queue 
 						foreach (string xp in this.xpaths.Keys)
 						{
-							RcpOutputStream ostream;
-
-							ostream = new RcpOutputStream();
+							RcpOutputStream ostream = new RcpOutputStream();
 							ostream.writeWString(xp);
 							m_client.sendRequest(0, (OpCode)this.op_subscribe, ostream);
 						}
