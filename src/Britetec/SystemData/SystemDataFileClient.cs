@@ -23,13 +23,11 @@ namespace Britetec.SystemData
 		public SystemDataFileClient(string filename)
 		{
 			// Hole die Datei, falls das APP-Config ist muss die entschlüsselt werden.
-			int i = 0;
-			i = filename.IndexOf("AppConfig.xml");
+			int i = filename.IndexOf("AppConfig.xml");
 			string result = "";
 			if(i > 0)
 			{
 				result = readCrypt(filename);
-				i=0;
 				i = result.IndexOf("config");
 				
 				if(i< 0)
@@ -39,7 +37,6 @@ namespace Britetec.SystemData
 			}
 
 			// Hole die Datei, falls das VDB ist muss die entschlüsselt werden.
-			i = 0;
 			i = filename.IndexOf("vdb.xml");
 			
 			if(i > 0)
@@ -167,22 +164,22 @@ namespace Britetec.SystemData
 				parent = (XmlElement)pl.Item(0);
 			}
 
-			string param = path.Substring(p+1);
+			string nodename = path.Substring(p+1);
 
-			int attr = param.IndexOf('[');
-			string[] attrName = new string[3];
-			if(attr>=0 && param[attr+1] == '@')
+			int attribInd = nodename.IndexOf('[');
+			string[] attribs = new string[3];
+			if(attribInd>=0 && nodename[attribInd+1] == '@')
 			{
-				attrName = param.Split("[]=@\"'".ToCharArray(), 6);
-				param = attrName[0];
+				attribs = nodename.Split("[]=@\"'".ToCharArray(), 6);
+				nodename = attribs[0];
 			}
 
-			XmlElement e = xd.CreateElement(param);
-			if(attr >= 0)
+			XmlElement e = xd.CreateElement(nodename);
+			if(attribInd >= 0)
 			{
 				// Attribut wurde in der Abfrage angefordert. Das wird direkt mit eingefügt.
-				XmlAttribute attribut = xd.CreateAttribute(attrName[2]);
-				attribut.Value = attrName[4];
+				XmlAttribute attribut = xd.CreateAttribute(attribs[2]);
+				attribut.Value = attribs[4];
 				e.SetAttributeNode(attribut);
 			}
 
@@ -238,8 +235,7 @@ namespace Britetec.SystemData
 			try
 			{
 				// Überprüfen ob die Config-Datei verschlüsselt gespeichert werden muss.
-				int i = 0;
-				i = doc.IndexOf("AppConfig.xml");
+				int i = doc.IndexOf("AppConfig.xml");
 			
 				if(i > 0)
 				{
@@ -251,7 +247,6 @@ namespace Britetec.SystemData
 				}
 
 				// Überprüfen ob die vdb-Datei verschlüsselt gespeichert werden muss.
-				i = 0;
 				i = doc.IndexOf("vdb.xml");
 			
 				if(i > 0)
@@ -322,8 +317,7 @@ namespace Britetec.SystemData
 			xd.XmlResolver = null;
 
 			// Überprüfen ob die Config-Datei verschlüsselt gespeichert ist.
-			int i = 0;
-			i = doc.IndexOf("AppConfig.xml");
+			int i = doc.IndexOf("AppConfig.xml");
 			
 			if(i > 0)
 			{
@@ -332,7 +326,6 @@ namespace Britetec.SystemData
 			}
 
 			// Überprüfen ob die vdb-Datei verschlüsselt gespeichert ist.
-			i = 0;
 			i = doc.IndexOf("vdb.xml");
 			
 			if(i > 0)
@@ -371,9 +364,7 @@ namespace Britetec.SystemData
 
 				Encoding enc = Encoding.UTF8;
 	
-				enc.GetString(binValue);
-				string textValue = enc.GetString(binValue);
-				return textValue;
+				return enc.GetString(binValue);
 			}
 		}
 

@@ -343,29 +343,29 @@ namespace Britetec.SystemData
 
 		public string GetElement(string path)
 		{
-			XmlNodeList node = this.xd.DocumentElement.SelectNodes(path);		
+			XmlNodeList nodes = this.xd.DocumentElement.SelectNodes(path);		
 
 			// Exactly one match is required; zero or several matches throw XmlException, and
 			// RequestLease relies on that.
-			if (node.Count != 1)
+			if (nodes.Count != 1)
 			{
 				throw new System.Xml.XmlException();
 			}
-			return node.Item(0).InnerXml;
+			return nodes.Item(0).InnerXml;
 		}
 
 
 		public string GetElement(string path, ref bool ok)
 		{
-			XmlNodeList node = this.xd.DocumentElement.SelectNodes(path);		
+			XmlNodeList nodes = this.xd.DocumentElement.SelectNodes(path);		
 
-			if (node.Count != 1)
+			if (nodes.Count != 1)
 			{
 				ok=false;
 				return "";
 			}
             ok = true;
-			return node.Item(0).InnerXml;
+			return nodes.Item(0).InnerXml;
 		}
 
 
@@ -470,11 +470,11 @@ namespace Britetec.SystemData
 		
 		private void SetElementResponse(Object o, RcpHeader hdr, RcpInputStream ins)
 		{
-			CTag o1 = null;
+			CTag tag = null;
 			// A null tag is replaced with an empty CTag so the events always get a path string,
 			// which is empty when none was given.
-			if(null != o) o1 = (CTag)o;
-			if(null == o1) o1 = new CTag();
+			if(null != o) tag = (CTag)o;
+			if(null == tag) tag = new CTag();
 			bool success = false;
 
 			if (hdr.status == 0)
@@ -483,11 +483,11 @@ namespace Britetec.SystemData
 			}
             if (ChangeReply != null)
             {
-                ChangeReply(o1.STag, success);
+                ChangeReply(tag.STag, success);
             }
             if (ChangeReplyO != null)
             {
-                ChangeReplyO(o1.STag, success, o1.OTag);
+                ChangeReplyO(tag.STag, success, tag.OTag);
             }
         }
 
@@ -546,10 +546,9 @@ namespace Britetec.SystemData
 						}
 					}
 				
-					int n0 = value.IndexOf('>')+1;
-					int n1 = value.LastIndexOf('<') - n0;
-					string val1 = value.Substring(n0,n1);
-					node.InnerXml= val1;
+					int start = value.IndexOf('>')+1;
+					int length = value.LastIndexOf('<') - start;
+					node.InnerXml= value.Substring(start,length);
 
 				}
 				else
@@ -898,13 +897,13 @@ namespace Britetec.SystemData
 		}
 
 
-		private void ConnectResponse(Object ptr, RcpHeader hdr, RcpInputStream payload)
+		private void ConnectResponse(Object urlNumber, RcpHeader hdr, RcpInputStream payload)
 		{
 			// Versuche, wenn der Server nicht antwortet
-			if(hdr.action == 0xff)
+			if(hdr.action == RcpHeader.Failed)
 			{
 				m_client.disconnect();
-				Connect((int)ptr + 1);
+				Connect((int)urlNumber + 1);
 				return;
 			}
 
@@ -914,7 +913,7 @@ namespace Britetec.SystemData
 					this.loggedIn = true;
                     m_pingtimer.Start();
 					string oldUrl = m_urlConnected;
-					m_urlConnected = (string)urls[(int)ptr];
+					m_urlConnected = (string)urls[(int)urlNumber];
 
 					// If new IP ...
 					if((null != ServerConnectionChanged)  && (oldUrl != m_urlConnected))
@@ -929,9 +928,7 @@ namespace Britetec.SystemData
 						// Sende, wenn reconnect,  subscribe für alle "root"-Pfade an die Message-queue 
 						foreach (string xp in this.xpaths.Keys)
 						{
-							RcpOutputStream ostream;
-
-							ostream = new RcpOutputStream();
+							RcpOutputStream ostream = new RcpOutputStream();
 							ostream.writeWString(xp);
 							m_client.sendRequest(0, (OpCode)this.op_subscribe, ostream);
 						}
@@ -949,7 +946,7 @@ namespace Britetec.SystemData
 					break;
 				default:
 					m_client.disconnect();
-					Connect((int)ptr + 1);
+					Connect((int)urlNumber + 1);
 					break;
 			}
 		}
