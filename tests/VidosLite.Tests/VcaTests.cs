@@ -12,7 +12,7 @@ using Xunit;
 namespace VidosLite.Tests
 {
 	/// <summary>
-	/// Jobs 25 and 26: the analysis view and the searches, over the netConfigUm stand-in.
+	/// The analysis view and the searches, over the netConfigUm stand-in.
 	/// </summary>
 	public class VcaTests
 	{
