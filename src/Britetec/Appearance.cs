@@ -202,9 +202,7 @@ namespace Britetec
                 Assembly assembly = ResourceAssembly;
                 // Cursors are not cached, so each call creates a new cursor that belongs to the
                 // caller.
-                Cursor cur = new Cursor(assembly.GetManifestResourceStream(prefixCur + n));
-
-                return cur;
+                return new Cursor(assembly.GetManifestResourceStream(prefixCur + n));
             }
             catch
             {
