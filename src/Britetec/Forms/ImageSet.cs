@@ -65,9 +65,7 @@ namespace Britetec.Forms {
 			int dx = ImageSize.Width;
 
 			// Example: tiles 32 wide, index 5 starts at x = 160.
-			Rectangle result = new Rectangle(new Point(dx * index, 0), ImageSize);
-
-			return result;
+			return new Rectangle(new Point(dx * index, 0), ImageSize);
 		}
 
 		// Draw the speficied image into the specified graphics object
