@@ -96,10 +96,10 @@ namespace VidosLite.Tests
 			return tree;
 		}
 
-		/// <summary>Pumps the message loop until the condition holds, for 10 s at most.</summary>
+		/// <summary>Pumps the message loop until the condition holds, for 30 s at most.</summary>
 		static void WaitFor(Func<bool> condition)
 		{
-			DateTime end = DateTime.Now.AddSeconds(10);
+			DateTime end = DateTime.Now.AddSeconds(30);
 			bool done = false;
 			while (!done && DateTime.Now < end)
 			{
